@@ -1,0 +1,6 @@
+namespace GaldaVio.Desktop;
+
+/// <summary>
+/// Columns the operation list sorts by; the default value is DateTime.
+/// </summary>
+internal enum OperationSortColumn { DateTime, Operation, Amount, Notes }
