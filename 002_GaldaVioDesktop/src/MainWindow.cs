@@ -683,7 +683,7 @@ sealed class MainWindow : Window
             UpdateGrade();
             return;
         }
-        RunChange(() => store.TryConfirmAdjustment(adjustment, DateTimeOffset.Now),
+        RunChange(() => store.TryConfirmAdjustment(grade.Id, adjustment, DateTimeOffset.Now) is not null,
             "AdjustmentStale", "confirm_adjustment");
     }
 

@@ -65,7 +65,7 @@ internal sealed class PluginCycleDialog : Window
                     catalogResult, ReadInputs, Review, stop.Token);
                 // The refresh runs only when at least one source imported or accepted data.
                 if (result.Entries.Any(entry =>
-                    entry.Status is PluginCycleStatus.Imported or PluginCycleStatus.Accepted))
+                    entry.Status is PluginCycleStatus.Imported or PluginCycleStatus.Pending))
                 {
                     await refresh();
                 }

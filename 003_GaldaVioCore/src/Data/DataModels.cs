@@ -10,12 +10,3 @@ public enum CsvExportFiles
     Marks = 1 << 0,
     Operations = 1 << 1,
 }
-
-public enum PinAttempt
-{
-    Success,
-    Incorrect,
-    Locked,
-    NotConfigured,
-    ChangeFailed,
-}

@@ -1,5 +1,5 @@
 using static GaldaVio.Core.Data.GaldaVioStore;
-using GradeLedger = GaldaVio.Core.GradeLedger;
+using GradeLedger = GaldaVio.Core.Data.GradeLedger;
 
 namespace GaldaVio.Core.Data;
 
@@ -38,6 +38,9 @@ public sealed class EarlyAccrualPreview
     public long Amount { get; }
 }
 
+/// <summary>
+/// These are the data row counts of each report, excluding the header.
+/// </summary>
 public sealed record CsvExportResult(int Marks, int Operations);
 
 public sealed class CsvExportPublishException : System.IO.IOException

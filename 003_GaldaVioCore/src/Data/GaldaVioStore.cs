@@ -336,7 +336,7 @@ ORDER BY o.grade_date DESC, r.mark_id DESC;
                     reader.IsDBNull(5) ? null : reader.GetString(5), reader.GetString(6) == "manual",
                     disputedIds.Contains(markId), reader.GetBoolean(7)) { HasOpenMatch = disputedIds.Contains(markId) || candidateIds.Contains(markId) });
             }
-        return new(balances.Accrued, balances.Spent, balances.Balance, pendingSum, grades, matches.Length);
+        return new(balances.Balance, balances.Accrued, balances.Spent, pendingSum, grades, matches.Length);
     }
     internal static GradeState ReadGradeState(string state) => state switch
     {
@@ -1609,7 +1609,3 @@ RETURNING id;
         var result = command.ExecuteScalar(); EnsureParentSession(session); tx.Commit(); return result;
     }
 }
-/// <summary>
-/// These are the data row counts of each report, excluding the header.
-/// </summary>
-public readonly record struct CsvExportResult(int MarkRows, int OperationRows);

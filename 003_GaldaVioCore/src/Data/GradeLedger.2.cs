@@ -12,16 +12,16 @@ namespace GaldaVio.Core.Data;
 internal sealed partial class GradeLedger
 {
     internal List<AccrualCandidate> ReadAccrualCandidates(
-        SqliteTransaction tx,
-        long? markId,
-        string? dueThrough,
-        IReadOnlyCollection<long>? markIds,
+        SqliteTransaction? tx = null,
+        long? markId = null,
+        string? dueThrough = null,
+        IReadOnlyCollection<long>? selectedIds = null,
         Action? checkpoint = null)
     {
         // A mark is skipped if it, or any mark merged into it (followed through nested merges),
         // still has an unresolved match or already has an accrual operation. The accrual check
         // keeps a mark from being booked twice.
-        using var c = SqliteDatabase.Command(kq, """
+        using var c = SqliteDatabase.Command(_connection, """
 SELECT r.mark_id, r.id, r.main_observation_id, o.grade, r.local_basis_date
 FROM current_marks r
 JOIN observations o ON o.id = r.main_observation_id
@@ -44,7 +44,7 @@ WHERE r.state = 'pending' AND o.is_deleted = 0
 ORDER BY r.eligible_date, r.mark_id;
 """, tx,
             ("$mark", markId), ("$due", dueThrough),
-            ("$ids", markIds is null ? null : JsonSerializer.Serialize(markIds)));
+            ("$ids", selectedIds is null ? null : JsonSerializer.Serialize(selectedIds)));
         var ready = new List<AccrualCandidate>();
         using var r = c.ExecuteReader();
         while (r.Read())
@@ -84,14 +84,14 @@ ORDER BY r.eligible_date, r.mark_id;
                 revisionValues[i] = $"($m{index}, $o{index}, $now, $b{index}, NULL, 'accrued')";
                 parameters.Add(($"$o{index}", item.Observation)); parameters.Add(($"$b{index}", item.Basis));
             }
-            using var insertOperations = SqliteDatabase.Command(kq,
+            using var insertOperations = SqliteDatabase.Command(_connection,
                 "INSERT INTO operations (kind, amount, posted_utc, mark_id, mark_revision_id)\nVALUES " + string.Join(", ", operationValues) + ";",
                 tx, parameters.ToArray());
             // The operation and revision inserts share the caller's transaction. A short row count
             // throws before any commit.
             if (insertOperations.ExecuteNonQuery() != batch.Count) throw new InvalidDataException("Not all initial accruals were written.");
             checkpoint?.Invoke();
-            using var insertRevisions = SqliteDatabase.Command(kq,
+            using var insertRevisions = SqliteDatabase.Command(_connection,
                 "INSERT INTO mark_revisions (mark_id, main_observation_id, changed_utc, local_basis_date, eligible_date, state)\nVALUES " + string.Join(", ", revisionValues) + ";",
                 tx, parameters.ToArray());
             if (insertRevisions.ExecuteNonQuery() != batch.Count) throw new InvalidDataException("Not all accrued grade revisions were written.");
@@ -100,7 +100,7 @@ ORDER BY r.eligible_date, r.mark_id;
 
     private object? Scalar(string sql, SqliteTransaction? tx = null, params (string Name, object? Value)[] parameters)
     {
-        using var c = SqliteDatabase.Command(kq, sql, tx, parameters);
+        using var c = SqliteDatabase.Command(_connection, sql, tx, parameters);
         return c.ExecuteScalar();
     }
 
@@ -130,14 +130,14 @@ ORDER BY r.eligible_date, r.mark_id;
         if (structural.Count > 0)
             return EmptyPreview(request, records, structural, basisDate, parentSessionToken);
         // Non-deferred, so the fingerprint, plan and trial writes all see one database state.
-        using var tx = kq.BeginTransaction(deferred: false);
+        using var tx = _connection.BeginTransaction(deferred: false);
         checkSource?.Invoke(tx);
         if (fetchedFrom is null && CsvSourceRequiresAuthorization(request.SourceId, tx))
             throw new InvalidOperationException("CSV cannot be imported into a source connected to an importer that requires authorization.");
         checkpoint();
         // Captured before planning. Confirmation compares it again and refuses a preview if the
         // database has changed since.
-        var fingerprint = ImportFingerprint.Capture(kq, tx, checkpoint);
+        var fingerprint = ImportFingerprint.Capture(_connection, tx, checkpoint);
         checkpoint();
         var source = ResolveImportSource(request, tx);
         var plan = BuildImportPlan(tx, source, request, records, basisDate, checkpoint);
@@ -182,12 +182,12 @@ ORDER BY r.eligible_date, r.mark_id;
         // The plan depends on the basis date, so a preview made before local midnight cannot be
         // confirmed after it.
         if (basisDate != preview.BasisDate) return null;
-        using var tx = kq.BeginTransaction(deferred: false);
+        using var tx = _connection.BeginTransaction(deferred: false);
         // && binds tighter than ||, so the authorization test applies only to imports without
         // fetchedFrom.
         if (preview.FetchedFrom is null && CsvSourceRequiresAuthorization(preview.SourceId, tx)
             || checkSource is not null && !checkSource(tx)
-            || ImportFingerprint.Capture(kq, tx) != preview.Fingerprint)
+            || ImportFingerprint.Capture(_connection, tx) != preview.Fingerprint)
             return null;
         var source = ResolveImportSource(preview.Request, tx);
         var rows = preview.Records.Select(record => new ImportRow(record.LineNumber, record.Date, record.ExternalId)).ToArray();
@@ -227,7 +227,7 @@ ORDER BY r.eligible_date, r.mark_id;
     private bool CsvSourceRequiresAuthorization(long? sourceId, SqliteTransaction tx)
     {
         if (sourceId is null) return false;
-        using var cmd = SqliteDatabase.Command(kq,
+        using var cmd = SqliteDatabase.Command(_connection,
             "SELECT importer_requires_authorization FROM sources WHERE id = $id;", tx,
             ("$id", sourceId.Value));
         return cmd.ExecuteScalar() is long required && required == 1;
@@ -236,7 +236,7 @@ ORDER BY r.eligible_date, r.mark_id;
     private static void ValidateImportRequest(ImportRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        if (request.Mode is not (ImportMode.Settlement or ImportMode.Full))
+        if (request.Mode is not (ImportMode.Partial or ImportMode.Full))
             throw new ArgumentOutOfRangeException(nameof(request), "Unknown import mode.");
         // Exactly one of SourceId or NewSourceName must be given; both or neither are rejected.
         if ((request.SourceId is null) == string.IsNullOrWhiteSpace(request.NewSourceName))
@@ -255,7 +255,7 @@ ORDER BY r.eligible_date, r.mark_id;
     {
         if (request.SourceId is { } sourceId)
         {
-            using var select = SqliteDatabase.Command(kq,
+            using var select = SqliteDatabase.Command(_connection,
             "SELECT name, kind, archived_utc FROM sources WHERE id = $id;", tx, ("$id", sourceId));
             using var reader = select.ExecuteReader();
             if (!reader.Read()) throw new ArgumentException("The selected import source does not exist.", nameof(request));

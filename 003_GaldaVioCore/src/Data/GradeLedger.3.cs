@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Immutable;
-using GaldaVio.Core.Domain;
 using GaldaVio.Core.Import;
-using GaldaVio.Core.Surface;
 using Microsoft.Data.Sqlite;
 
 namespace GaldaVio.Core.Data;
@@ -15,7 +13,7 @@ internal sealed partial class GradeLedger
     {
         // The ids are bound as one text value named $roots ahead of the caller's parameters, so
         // the sql must use $roots.
-        using var c = SqliteDatabase.Command(connection, sql, tx, [("$roots", ids), .. parameters]);
+        using var c = SqliteDatabase.Command(_connection, sql, tx, [("$roots", ids), .. parameters]);
         using var row = c.ExecuteReader(); var list = ImmutableArray.CreateBuilder<T>();
         while (row.Read()) list.Add(read(row));
         return list.ToImmutable();

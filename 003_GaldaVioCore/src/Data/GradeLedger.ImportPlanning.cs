@@ -1,8 +1,6 @@
 using System.IO;
-using GaldaVio.Core.Domain;
 using GaldaVio.Core.Import;
 using Microsoft.Data.Sqlite;
-using static GaldaVio.Core.Data.SqliteScalar;
 
 namespace GaldaVio.Core.Data;
 
@@ -16,7 +14,7 @@ internal sealed partial class GradeLedger
     private List<ExistingImportRecord> ReadExistingImportRecords(
         SqliteTransaction tx, long sourceId, Action? checkpoint)
     {
-        using var read = SqliteDatabase.Command(kq,
+        using var read = SqliteDatabase.Command(_connection,
             "SELECT s.id, s.mark_id, s.external_id, f.root_id,\n" +
             "       r.state, m.record_id, r.local_basis_date, r.eligible_date, m.grade,\n" +
             "       o.grade_date, o.original_subject, o.grade, o.comment, o.is_deleted, o.alias_id,\n" +
@@ -53,7 +51,7 @@ internal sealed partial class GradeLedger
     /// marks from this same import can pair with each other.
     /// </summary>
     private AppliedImport ApplyImport(
-        SqliteTransaction tx, ImportPlan plan, DateTimeOffset localNow, bool updateLastImport, Action? checkpoint = null)
+        SqliteTransaction tx, ImportPlan plan, DateTimeOffset localNow, bool applyGrades, Action? checkpoint = null)
     {
         checkpoint?.Invoke();
         long now = localNow.ToUnixTimeMilliseconds();
@@ -86,7 +84,7 @@ internal sealed partial class GradeLedger
             {
                 // Only an unbound record of this same source qualifies. Any other row count than
                 // one aborts the import.
-                using var bind = SqliteDatabase.Command(kq,
+                using var bind = SqliteDatabase.Command(_connection,
                     "UPDATE source_records SET external_id = $external\n" +
                     "WHERE id = $record AND source_id = $source AND external_id IS NULL;", tx,
                     ("$external", r.ExternalId), ("$record", planned.Existing!.RecordId), ("$source", sourceId));
@@ -149,9 +147,9 @@ internal sealed partial class GradeLedger
         }
         IReadOnlyList<ImportMatch> matches = FindImportMatches(tx, reappeared, newMarks, checkpoint);
         if (accrualMarks.Count > 0) Accrue(tx, null, basis, now, accrualMarks, checkpoint);
-        if (updateLastImport)
+        if (applyGrades)
         {
-            using var update = SqliteDatabase.Command(kq,
+            using var update = SqliteDatabase.Command(_connection,
                 "UPDATE sources SET last_import_utc = $now WHERE id = $source;", tx,
                 ("$now", now), ("$source", sourceId));
             update.ExecuteNonQuery();
@@ -175,7 +173,7 @@ internal sealed partial class GradeLedger
         Dictionary<long, int> importLines = newMarks.ToDictionary(pair => pair.Value, pair => pair.Key);
         var current = new Dictionary<long, (long Bucket, string Date, int Grade)>();
         var buckets = new Dictionary<(long Bucket, string Date, int Grade), List<long>>();
-        using (var read = SqliteDatabase.Command(kq,
+        using (var read = SqliteDatabase.Command(_connection,
             "SELECT r.mark_id, a.subject_id, o.grade_date, o.grade\n" +
             "FROM current_marks r\n" +
             "JOIN observations o ON o.id = r.main_observation_id\n" +
@@ -226,7 +224,7 @@ internal sealed partial class GradeLedger
                 bool metaLine = importLines.TryGetValue(peerId, out int line);
                 result.Add(new ImportMatch(record.LineNumber, record.ExternalId,
                     metaLine ? null : peerId, metaLine ? line : null,
-                    "same_fields"));
+                    "same_fields") { BindingId = matchId });
             }
         }
         return result;
@@ -273,7 +271,7 @@ internal sealed partial class GradeLedger
     /// such as a shared kept mark. RETURNING yields no row when skipped.
     /// </summary>
     private SqliteCommand CreateMatchInsert(SqliteTransaction tx) =>
-        SqliteDatabase.Command(kq,
+        SqliteDatabase.Command(_connection,
             "INSERT INTO mark_matches (mark_id, candidate_mark_id)\n" +
             "SELECT $new, $candidate\n" +
             "WHERE NOT EXISTS (\n" +

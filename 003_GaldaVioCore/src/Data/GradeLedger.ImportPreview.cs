@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
-using GaldaVio.Core.Domain;
 using GaldaVio.Core.Import;
 using Microsoft.Data.Sqlite;
-using static GaldaVio.Core.Data.SqliteScalar;
 
 namespace GaldaVio.Core.Data;
 
@@ -97,7 +95,7 @@ internal sealed partial class GradeLedger
         foreach (long[] ids in rootIds.Chunk(1_000))
         {
             checkpoint.Invoke();
-            using SqliteCommand query = SqliteDatabase.Command(kq,
+            using SqliteCommand query = SqliteDatabase.Command(_connection,
                 "WITH RECURSIVE family(root_id, member_id) AS (\n" +
                 "    SELECT value, value FROM json_each($ids)\n" +
                 "    UNION ALL\n" +
@@ -137,7 +135,7 @@ internal sealed partial class GradeLedger
 
     internal MatchGrade? ReadMainRecordChoices(long markId)
     {
-        using SqliteTransaction tx = kq.BeginTransaction(deferred: true);
+        using SqliteTransaction tx = _connection.BeginTransaction(deferred: true);
         MainRecordGroup? group = ReadMainRecordGroup(tx, markId);
         tx.Commit();
         return group is null ? null

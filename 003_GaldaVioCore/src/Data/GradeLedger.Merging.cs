@@ -1,6 +1,5 @@
 namespace GaldaVio.Core.Data;
 
-using GaldaVio.Core.Domain.Grades;
 using Microsoft.Data.Sqlite;
 using System.Collections.Immutable;
 using System.IO;
@@ -14,7 +13,7 @@ internal sealed partial class GradeLedger
     /// </summary>
     internal MainRecordChange? PreviewMainRecordChange(long markId, long observationId, DateTimeOffset localNow)
     {
-        using SqliteTransaction transaction = _database.BeginTransaction(deferred: true);
+        using SqliteTransaction transaction = _connection.BeginTransaction(deferred: true);
 
         MainRecordChange? change = ReadMainRecordChange(
             transaction,
@@ -39,7 +38,7 @@ internal sealed partial class GradeLedger
         // local date, while the timestamps stored below are UTC milliseconds.
         DateOnly today = DateOnly.FromDateTime(localNow.DateTime);
 
-        using SqliteTransaction transaction = _database.BeginTransaction();
+        using SqliteTransaction transaction = _connection.BeginTransaction();
 
         MainRecordChange? current = ReadMainRecordChange(
             transaction,
@@ -165,7 +164,7 @@ internal sealed partial class GradeLedger
         long root,
         MergeObservation selected)
     {
-        using SqliteCommand candidates = _database.Command(
+        using SqliteCommand candidates = _connection.Command(
             """
             SELECT r.mark_id
             FROM current_marks r
@@ -232,7 +231,7 @@ internal sealed partial class GradeLedger
 
     internal long? TryAddPotentialMatch(long markId, long candidateId)
     {
-        using SqliteTransaction transaction = _database.BeginTransaction(deferred: false);
+        using SqliteTransaction transaction = _connection.BeginTransaction(deferred: false);
         long? matchId = TryInsertOpenMatch(transaction, markId, candidateId);
         transaction.Commit();
         return matchId;
@@ -244,12 +243,12 @@ internal sealed partial class GradeLedger
         Action? checkSession = null)
     {
         long utc;
-        SqliteTransaction transaction = _database.BeginTransaction(deferred: false);
+        SqliteTransaction transaction = _connection.BeginTransaction(deferred: false);
 
         // Captures utc, which is assigned before the first call.
         bool CloseDirection(long from, long to)
         {
-            using SqliteCommand command = _database.Command(
+            using SqliteCommand command = _connection.Command(
                 """
                 UPDATE mark_matches SET outcome = 'distinct', resolved_utc = $now
                 WHERE id IN (SELECT id FROM match_groups
@@ -268,7 +267,7 @@ internal sealed partial class GradeLedger
             long mark;
             long candidate;
 
-            using (SqliteCommand lookup = _database.Command(
+            using (SqliteCommand lookup = _connection.Command(
                 """
                 SELECT mark_root, candidate_root FROM match_groups
                 WHERE id = $id AND outcome IS NULL AND mark_root <> candidate_root;
@@ -335,7 +334,7 @@ internal sealed partial class GradeLedger
             throw new ArgumentException("A merge requires at least two distinct roots.", nameof(absorbedRootIds));
         }
 
-        using SqliteTransaction transaction = _database.BeginTransaction(deferred: true);
+        using SqliteTransaction transaction = _connection.BeginTransaction(deferred: true);
 
         if (anchorMatch is long matchId)
         {
@@ -378,7 +377,7 @@ internal sealed partial class GradeLedger
     {
         DateOnly today = DateOnly.FromDateTime(localNow.DateTime);
 
-        using SqliteTransaction transaction = _database.BeginTransaction();
+        using SqliteTransaction transaction = _connection.BeginTransaction();
 
         MergePreview? current = ReadMergePreview(
             transaction,
@@ -435,7 +434,7 @@ internal sealed partial class GradeLedger
                 continue;
             }
 
-            using SqliteCommand member = _database.Command(
+            using SqliteCommand member = _connection.Command(
                 "INSERT INTO mark_merge_members (absorbed_mark_id, merge_id) VALUES ($root, $merge);",
                 transaction,
                 ("$root", root.Id),

@@ -240,11 +240,11 @@ internal long AddManualGrade(
         return id;
     }
 
-    internal long GetBalance() => GetTotals().balance;
+    internal long GetBalance() => GetTotals().Balance;
 
-    internal (long balance, long earned, long spent) GetTotals() => ReadTotals();
+    internal (long Balance, long Accrued, long Spent) GetTotals() => ReadTotals();
 
-    internal (long balance, long earned, long spent) ReadTotals(SqliteTransaction? tx = null) {
+    internal (long Balance, long Accrued, long Spent) ReadTotals(SqliteTransaction? tx = null) {
         using var cmd = SqliteDatabase.Command(_connection,
             "SELECT balance, earned, spent FROM totals;", tx);
         using var reader = cmd.ExecuteReader();

@@ -10,6 +10,8 @@ public enum PinAttempt
     Success,
     Incorrect,
     PersistenceFailed,
+    /// <summary>The desktop's name for a failed operation.</summary>
+    Error = PersistenceFailed,
     Locked,
     NotConfigured
 }
@@ -181,6 +183,69 @@ public sealed class ParentAccess
         finally
         {
             ClearKey(ref derived);
+        }
+    }
+
+    /// <summary>
+    /// Replaces the PIN after checking the current one. A wrong current PIN counts toward the
+    /// lockout; a new PIN that is malformed or not repeated exactly is refused as Incorrect
+    /// without counting. Stored importer secrets are re-encrypted under the new PIN's key in the
+    /// same transaction, so they stay readable.
+    /// </summary>
+    public PinAttempt TryChangePin(string currentPin, string newPin, string repeatPin)
+    {
+        if (LockoutRemaining > TimeSpan.Zero) return PinAttempt.Locked;
+        var sessionGeneration = SessionToken;
+        if (!IsUnlocked) return PinAttempt.Error;
+        if (ReadHash() is not { } stored) return PinAttempt.NotConfigured;
+        if (!Valid(currentPin) || !Verify(stored, currentPin)) return Fail();
+        lock (sessionGate) failures = 0;
+        if (!Valid(newPin) || newPin != repeatPin) return PinAttempt.Incorrect;
+        using var saltCommand = SqliteDatabase.Command(
+            connection, "SELECT importer_secret_salt FROM settings WHERE id = 1;");
+        byte[]? oldKey = saltCommand.ExecuteScalar() is byte[] { Length: ImporterSecrets.SaltSize } oldSalt
+            ? ImporterSecrets.DeriveKey(currentPin.AsSpan(), oldSalt) : null;
+        var salt = RandomNumberGenerator.GetBytes(ImporterSecrets.SaltSize);
+        byte[]? derived = ImporterSecrets.DeriveKey(newPin.AsSpan(), salt);
+        try
+        {
+            using var tx = connection.BeginTransaction();
+            foreach (var (sourceId, importerId, name, payload) in ImporterSecrets.ReadAll(connection, tx))
+            {
+                var associated = ImporterSecrets.AssociatedName(importerId, name);
+                var plaintext = ImporterSecrets.Decrypt(
+                    oldKey ?? throw new CryptographicException("Importer secret key is unavailable."),
+                    sourceId, associated, payload);
+                try
+                {
+                    ImporterSecrets.Write(connection, tx, sourceId, importerId, name,
+                        ImporterSecrets.Encrypt(derived, sourceId, associated, plaintext));
+                }
+                finally { CryptographicOperations.ZeroMemory(plaintext); }
+            }
+            using var command = SqliteDatabase.Command(connection,
+                "UPDATE settings SET pin_hash = $hash, importer_secret_salt = $salt WHERE id = 1;",
+                tx, ("$hash", Hash(newPin)), ("$salt", salt));
+            command.ExecuteNonQuery();
+            tx.Commit();
+            lock (sessionGate)
+            {
+                // The open session keeps going under the new key; one that ended meanwhile
+                // simply needs the new PIN.
+                if (CheckSession() && sessionToken == sessionGeneration)
+                {
+                    ClearKey(ref secretKey);
+                    secretKey = derived;
+                    derived = null;
+                    lastActivity = clock.GetTimestamp();
+                }
+            }
+            return PinAttempt.Success;
+        }
+        finally
+        {
+            ClearKey(ref derived);
+            ClearKey(ref oldKey);
         }
     }
 

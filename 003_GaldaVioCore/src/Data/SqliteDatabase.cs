@@ -213,7 +213,7 @@ internal static class SqliteDatabase
     }
 
     internal static SqliteCommand Command(
-        SqliteConnection connection,
+        this SqliteConnection connection,
         string sql,
         SqliteTransaction? transaction = null,
         params (string Name, object? Value)[] parameters)

@@ -21,8 +21,8 @@ public enum OperationKind
 public enum PluginCycleStatus
 {
     Imported,
-    Unchanged,
-    Skipped,
+    Pending,
+    Cancelled,
     Failed,
     Stopped,
 }

@@ -1,35 +1,8 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using GaldaVio.Core.Analytics;
-using GaldaVio.Core.Persistence;
+using GaldaVio.Core.Data;
 
 namespace GaldaVio.Core.Import;
-
-public enum ImportMode
-{
-    Add,
-    Full
-}
-
-public sealed record ImportRequest
-{
-    /// <summary>Full replaces only the period from..to and requires a unique source and external ID in every record.</summary>
-    public ImportMode Mode { get; init; } = ImportMode.Add;
-
-    /// <summary>Identifies the producing system; the best local result is normally bound to the (source, key).</summary>
-    public string Source { get; init; } = "";
-
-    /// <summary>Optional second file already interpreted as a parent dictionary.</summary>
-    public IReadOnlyList<ChildMatchDocumentRow>? ChildMapRows { get; init; }
-
-    /// <summary>Inclusive lower bound of a full synchronization.</summary>
-    public DateOnly? From { get; init; }
-
-    /// <summary>Inclusive upper bound of a full synchronization; omitted to today's local date.</summary>
-    public DateOnly? To { get; init; }
-
-    public DateOnly TodayLocal { get; init; }
-}
 
 public sealed record ImportResult(
     long SourceId,

@@ -1,8 +1,8 @@
 using System.Collections.Immutable;
-using GaldaVio.Core.Sets;
 namespace GaldaVio.Core.Import;
 
 public sealed record ImportError(int LineNumber, string Code, string Message);
+public sealed record ImportGradeRecord(int LineNumber, DateOnly Date, string Subject, int Grade, string? ExternalId, string? Comment);
 internal sealed record ImportRow(int LineNumber, DateOnly? Date, string ExternalId);
 
 public sealed class GradeReadResult
@@ -44,4 +44,5 @@ public sealed record ImportBindingCandidate(
     long RecordId, long MarkId, DateOnly Date, string Subject, int Grade, string? Comment);
 
 public sealed record ImportMatch(
-    int? LineNumber, string? ExternalId, long? CandidateMarkId, int? CandidateLine, string Reason);
+    int? LineNumber, string? ExternalId, long? CandidateMarkId, int? CandidateLine, string Reason)
+{ public long? BindingId { get; init; } }

@@ -237,7 +237,7 @@ internal static class PluginResponse
                     PluginJson.Text(PluginJson.Field(element, "comment")),
                     Keep,
                     rows,
-                    duplicateClaimRow: false);
+                    otherNull: false);
                 // Any disqualifying wire value rejects the whole response.
                 // Never publish a mark found before a later/earlier invalid
                 // field; parsing continues separately to classify every row.

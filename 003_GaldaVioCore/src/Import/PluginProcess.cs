@@ -3,10 +3,10 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using GaldaVio.Core.Diagnostics;
-using GaldaVio.Core.Security;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32.SafeHandles;
 using System.Text.Json;
+using System.Text;
 using System.Text.Json.Serialization;
 
 namespace GaldaVio.Core.Import;
@@ -54,7 +54,7 @@ internal sealed class PluginProcess
         // only one run at a time.
         int owner = Interlocked.CompareExchange(ref launchState, 1, 0);
         if (owner != 0)
-            return new(null, null, owner == 2 ? PluginImportError.StopFailed : PluginImportError.AlreadyRunning);
+            return new(null, null, owner == 2 ? PluginImportError.StopFailed : PluginImportError.Busy);
         Stopwatch? elapsed = Stopwatch.StartNew();
         if (action == "fetch")
             log?.Info("IMPORTER_START");
@@ -374,7 +374,7 @@ internal sealed class PluginProcess
             protocol_version = 1,
             action = "authorize",
             source_id = source,
-            identity = "cancel"
+            type = "cancel"
         });
         // Request, cancel line and newline together must stay within SmallFrame. For example,
         // 62,000 + 4,000 + 1 = 66,001 is over 65,536, so nothing is sent.

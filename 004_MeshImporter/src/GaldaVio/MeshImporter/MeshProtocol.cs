@@ -247,7 +247,7 @@ internal static class MeshProtocol
                 clock, qrToken
             );
             var choices = await client.GetChildrenAsync(
-                pair.Access, refresh: true, sourceStorage: false, qrToken
+                pair.Access, labels: true, isFetch: false, qrToken
             );
             await WriteAsync(stdout, request, new(
                 "authorized", Secrets: pair, Choices: choices
@@ -296,7 +296,7 @@ internal static class MeshProtocol
         // Only fetch sets sourceStorage; the identity must belong to the children the tokens can
         // see.
         var children = await client.GetChildrenAsync(
-            access, refresh: false, sourceStorage: request.Action == "fetch", token
+            access, labels: false, isFetch: request.Action == "fetch", token
         );
         if (!children.Any(child => child.Id == request.Identity))
             throw new MeshError("authorization", "child_unavailable");
