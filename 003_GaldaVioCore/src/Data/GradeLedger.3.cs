@@ -44,6 +44,10 @@ internal sealed partial class GradeLedger
 
     private sealed record ImportSource(long? Id, string Name, bool IsNew);
 
+    /// <summary>
+    /// Callers bind by position, so the order of these members is the contract. Many neighbours
+    /// share a type (long, string), so reordering still compiles but silently swaps values.
+    /// </summary>
     private sealed partial record ExistingImportRecord(
         long RecordId, long MarkId, string ExternalId,
         long RootId, string RootState, long MainRecordId,

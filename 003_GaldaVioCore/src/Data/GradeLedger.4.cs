@@ -5,42 +5,6 @@ namespace GaldaVio.Core.Data;
 
 internal sealed partial class GradeLedger
 {
-    private sealed partial record ExistingImportRecord
-    {
-        /// <summary>
-        /// Callers bind by position, so the order of these out parameters is the contract. Many
-        /// neighbours share a type (long, string), so reordering still compiles but silently swaps
-        /// values.
-        /// </summary>
-        public void Deconstruct(
-            out long RecordId,
-            out long MarkId,
-            out string ExternalId,
-            out long RootId,
-            out string RootState,
-            out long MainRecordId,
-            out string CurrentBasis,
-            out string CurrentEligible,
-            out int RootGrade,
-            out string Date,
-            out string Subject,
-            out int Grade,
-            out string Comment,
-            out bool Deleted,
-            out long LatestAliasId,
-            out long Actual,
-            out long AccrualCount,
-            out long SubjectId)
-        {
-            (RecordId, MarkId, ExternalId, RootId, RootState, MainRecordId) =
-                (this.RecordId, this.MarkId, this.ExternalId, this.RootId, this.RootState, this.MainRecordId);
-            (CurrentBasis, CurrentEligible, RootGrade, Date, Subject, Grade) =
-                (this.CurrentBasis, this.CurrentEligible, this.RootGrade, this.Date, this.Subject, this.Grade);
-            (Comment, Deleted, LatestAliasId, Actual, AccrualCount, SubjectId) =
-                (this.Comment, this.Deleted, this.LatestAliasId, this.Actual, this.AccrualCount, this.SubjectId);
-        }
-    }
-
     /// <summary>
     /// Existing is nullable, so consumers must handle a planned record with no stored counterpart.
     /// </summary>

@@ -1,0 +1,68 @@
+using System.Globalization;
+using System.Text;
+using CsvHelper;
+using CsvHelper.Configuration;
+
+namespace GaldaVio.Core.Import;
+
+/// <summary>
+/// Reads grades from a CSV file in the form the CSV export writes: UTF-8 (a byte order mark is
+/// optional), semicolons between fields, and a header row naming date, subject and grade, and
+/// optionally external_id and comment. Other columns are ignored, so an exported marks.csv reads
+/// back. Every row goes through ImportValidation.ReadRecord, so each row reports all its errors.
+/// </summary>
+public static class CsvGradeReader
+{
+    private static readonly string[] Required = ["date", "subject", "grade"];
+
+    public static GradeReadResult Read(Stream input, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        var records = new List<ImportGradeRecord>();
+        var errors = new List<ImportError>();
+        var rows = new List<ImportRow>();
+        using var reader = new StreamReader(input, new UTF8Encoding(false, true), detectEncodingFromByteOrderMarks: false, leaveOpen: true);
+        using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture)
+        {
+            Delimiter = ";",
+            MissingFieldFound = null,
+            DetectColumnCountChanges = false,
+        });
+        try
+        {
+            if (!csv.Read() || !csv.ReadHeader() || csv.HeaderRecord is not { } header
+                || header.Distinct(StringComparer.Ordinal).Count() != header.Length
+                || Required.Any(name => !header.Contains(name, StringComparer.Ordinal)))
+            {
+                errors.Add(new ImportError(1, "invalid_header", "The header must name the date, subject and grade columns once each."));
+            }
+            else
+            {
+                while (csv.Read())
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    var line = csv.Parser.Row;
+                    var grade = csv.GetField("grade");
+                    var record = ImportValidation.ReadRecord(
+                        line,
+                        csv.GetField("date"),
+                        csv.GetField("subject"),
+                        int.TryParse(grade, NumberStyles.None, CultureInfo.InvariantCulture, out var value) ? value : null,
+                        header.Contains("external_id") ? csv.GetField("external_id") : null,
+                        header.Contains("comment") ? csv.GetField("comment") : null,
+                        errors.Add,
+                        rows,
+                        otherNull: csv.Parser.Record?.Any(field => field.Contains('\0')) == true);
+                    if (record is not null) records.Add(record);
+                }
+            }
+            // The rest of the input is read, so a hash over the stream covers the whole file.
+            reader.ReadToEnd();
+        }
+        catch (Exception error) when (error is CsvHelperException or DecoderFallbackException)
+        {
+            errors.Add(new ImportError(csv.Parser.Row, "invalid_file", "The file is not readable UTF-8 CSV."));
+        }
+        return new GradeReadResult(records, errors, rows);
+    }
+}
