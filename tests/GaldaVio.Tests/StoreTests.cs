@@ -54,23 +54,19 @@ public class StoreTests
     {
         using var t = new TestStore();
         var parent = t.Store.Parent;
-        var token = parent.SessionToken;
-        var payload = parent.EncryptSecret(token, 1, "mesh\0token", "secret"u8);
-        t.Store.TryConnectPlugin(PluginTests.Manifest(t.Folder), Now);
-        ImporterSecrets.Write(GetConnection(t.Store), null, 1, "mesh", "token", payload, managed: false);
+        var source = t.Store.TryConnectPlugin(PluginTests.Manifest(t.Folder), Now)!.Value;
+        using var connection = SqliteDatabase.Connect(t.Path, Microsoft.Data.Sqlite.SqliteOpenMode.ReadWrite);
+        var payload = parent.EncryptSecret(parent.SessionToken, source, "mesh\0token", "secret"u8);
+        ImporterSecrets.Write(connection, null, source, "mesh", "token", payload);
         Assert.Equal(PinAttempt.Incorrect, parent.TryChangePin("1234", "5678", "5679"));
         Assert.Equal(PinAttempt.Incorrect, parent.TryChangePin("4321", "5678", "5678"));
         Assert.Equal(PinAttempt.Success, parent.TryChangePin("1234", "5678", "5678"));
         parent.Lock();
         Assert.Equal(PinAttempt.Incorrect, parent.TryEnter("1234"));
         Assert.Equal(PinAttempt.Success, parent.TryEnter("5678"));
-        var stored = ImporterSecrets.Read(GetConnection(t.Store), null, 1, "mesh", "token")!;
-        Assert.Equal("secret"u8.ToArray(), parent.DecryptSecret(parent.SessionToken, 1, "mesh\0token", stored));
+        var stored = ImporterSecrets.Read(connection, null, source, "mesh", "token")!;
+        Assert.Equal("secret"u8.ToArray(), parent.DecryptSecret(parent.SessionToken, source, "mesh\0token", stored));
     }
-
-    static Microsoft.Data.Sqlite.SqliteConnection GetConnection(GaldaVioStore store) =>
-        (Microsoft.Data.Sqlite.SqliteConnection)typeof(GaldaVioStore)
-            .GetField("connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(store)!;
 
     [Fact]
     public void PendingGradeAccruesOnRefreshOnceItsDelayHasPassed()
