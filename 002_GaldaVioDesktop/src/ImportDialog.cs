@@ -29,8 +29,8 @@ internal sealed class ImportDialog : Window
         ItemsSource = new[] { Localization.Get("ImportPartial"), Localization.Get("ImportFull") },
         SelectedIndex = 0
     };
-    private readonly DateField from = new(label: "From");
-    private readonly DateField to = new(label: "To");
+    private readonly DateField from = new(null, "From");
+    private readonly DateField to = new(null, "To");
     private readonly StackPanel form;
     private readonly StackPanel period;
     private readonly Button previewButton;
@@ -570,7 +570,7 @@ internal sealed class ImportDialog : Window
         // Totals are shown only for a preview that can be confirmed.
         Ui.SetLine(totals, result.Preview.CanConfirm
             ? Localization.Format("ImportTotals", Ui.Amount(result.Preview.BalanceBefore), Ui.Amount(result.Preview.BalanceAfter),
-                Ui.Amount(result.Preview.PendingBefore, number: true), Ui.Amount(result.Preview.PendingAfter, number: true), Ui.Amount(result.PendingCorrections, number: true))
+                Ui.Amount(result.Preview.PendingBefore, signed: true), Ui.Amount(result.Preview.PendingAfter, signed: true), Ui.Amount(result.PendingCorrections, signed: true))
             : null);
         // ShowCategory is called explicitly so the rows follow the new review even when the tab
         // index did not change.
@@ -683,7 +683,7 @@ internal sealed class ImportDialog : Window
             incoming = $"{Localization.Get(row.WasDeleted ? "ImportBeforeDeleted" : "ImportBefore")}\n{old}\n\n" +
                 $"{Localization.Get("ImportAfter")}\n{incoming}";
         }
-        else if (row.Change == ImportChangeKind.BindingUpdate)
+        else if (row.Change == ImportChangeKind.Bound)
         {
             string old = Values(row.PreviousDate!.Value, row.PreviousSubject!, row.PreviousGrade!.Value, row.PreviousComment);
             incoming = $"{Localization.Get("ImportBindingKeepsRecord")}\n{old}\n\n" +
@@ -699,10 +699,10 @@ internal sealed class ImportDialog : Window
         // A row with no resulting state shows no balance figures.
         string impact = row.StateAfter is null
             ? Localization.Get("ImportSecondary")
-            : $"{Localization.Format("ImportPosted", Ui.Amount(row.PostedContributionBefore, number: true))}\n" +
-              $"{Localization.Format("ImportTarget", Ui.Amount(row.TargetContributionAfter, number: true))}\n" +
-              $"{Localization.Format("ImportImmediate", Ui.Amount(row.BalanceImpact, number: true))}\n" +
-              $"{Localization.Format("ImportCorrection", Ui.Amount(row.PendingAdjustmentAfter, number: true))}\n" +
+            : $"{Localization.Format("ImportPosted", Ui.Amount(row.PostedContributionBefore, signed: true))}\n" +
+              $"{Localization.Format("ImportTarget", Ui.Amount(row.TargetContributionAfter, signed: true))}\n" +
+              $"{Localization.Format("ImportImmediate", Ui.Amount(row.BalanceImpact, signed: true))}\n" +
+              $"{Localization.Format("ImportCorrection", Ui.Amount(row.PendingAdjustmentAfter, signed: true))}\n" +
               $"{Localization.Get("State")}: {state}" +
               (row.EligibleDateAfter is { } eligible && row.StateAfter == "pending" ? "  ·  " + Localization.Format("ImportEligible", Ui.Date(eligible)) : "");
         return $"{Identify(row)}\n\n{incoming}\n\n{impact}";
@@ -804,7 +804,7 @@ internal sealed class ImportDialog : Window
             HasBindingCandidates = preview.Items.Any(item => item.BindingCandidates.Length > 0);
             // The bindings tab appears only when there are binding updates. The other tabs always
             // appear, even when empty.
-            Group[] bindings = grouped[ImportChangeKind.BindingUpdate].ToArray() is { Length: > 0 } bindingRows
+            Group[] bindings = grouped[ImportChangeKind.Bound].ToArray() is { Length: > 0 } bindingRows
                 ? [new Group("ImportBindings", bindingRows)] : Array.Empty<Group>();
             Groups =
             [

@@ -14,6 +14,8 @@ using GaldaVio.Core.Diagnostics;
 using GaldaVio.Core.Import;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using GradePosition = GaldaVio.Desktop.RecordTable<GaldaVio.Core.Data.GradeSummary>.Position;
+using OperationPosition = GaldaVio.Desktop.RecordTable<GaldaVio.Core.Data.OperationSummary>.Position;
 
 namespace GaldaVio.Desktop;
 
@@ -1046,10 +1048,10 @@ sealed class MainWindow : Window
 
         // The table starts sorted by the date column in descending order.
         grades = new RecordTable<GradeSummary>(Localization.Get("Grades"),
-            GradeColumns, GradeColumnsFor(CultureInfo.CurrentCulture), sortColumn: 0, SortDirection.Descending,
+            GradeColumns, GradeColumnsFor(CultureInfo.CurrentCulture), defaultSortColumn: 0, SortDirection.Descending,
             GradeRow, grade => grade.Id, true);
         history = new RecordTable<OperationSummary>(Localization.Get("Operations"), OperationColumns,
-            OperationColumnsFor(CultureInfo.CurrentCulture), sortColumn: 0, SortDirection.Descending,
+            OperationColumnsFor(CultureInfo.CurrentCulture), defaultSortColumn: 0, SortDirection.Descending,
             OperationRow, operation => operation.Id, false);
         grades.SetMenu(GradeMenu);
         history.SetMenu(() => new[] { MenuItem("CopyData", CopyOperations, history?.Count > 0) });
@@ -1351,7 +1353,7 @@ sealed class MainWindow : Window
 
     static TabStripItem Tab(string label, string glyph)
     {
-        var tab = new TabStripItem { Content = Localization.Get(label), Icon = Ui.Icon(glyph, 17), MinWidth = 135,
+        var tab = new TabStripItem { Content = Ui.Horizontal(7, Ui.Icon(glyph, 17), new TextBlock { Text = Localization.Get(label) }), MinWidth = 135,
             FontSize = 15, FontWeight = FontWeight.SemiBold, MinHeight = 42, Padding = new(14, 6, 14, 2),
             CornerRadius = new(7, 7, 0, 0) };
         tab.Classes.Add("ledger-tab");

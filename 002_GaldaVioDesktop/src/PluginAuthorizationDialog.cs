@@ -98,10 +98,10 @@ sealed class PluginAuthorizationDialog : Window
             // raced with a failure closes quietly. Only the remaining errors leave the dialog open
             // for a retry.
             if(result.Error is null)Finish(saveSecrets);
-            else if(result.Error is PluginImportError.Cancelled or PluginImportError.ParentLocked||closeAfter||!store.Parent.IsUnlocked)CloseNow();
+            else if(result.Error is PluginImportError.Cancelled or PluginImportError.ParentSessionEnded||closeAfter||!store.Parent.IsUnlocked)CloseNow();
             else ShowError(result.Error.Value,result.ErrorDetail);
         }catch(OperationCanceledException){CloseNow();}
-        catch(Exception ex){TechnicalLog.Current?.Error("OPERATION_FAILED",ex,"operation=plugin_authorize");if(!closed)ShowError(PluginImportError.Failed);}
+        catch(Exception ex){TechnicalLog.Current?.Error("OPERATION_FAILED",ex,"operation=plugin_authorize");if(!closed)ShowError(PluginImportError.InternalError);}
     }
     /// <summary>
     /// The store may report progress from a background thread, so updates are posted to the UI
@@ -159,7 +159,7 @@ sealed class PluginAuthorizationDialog : Window
         start.Content=Localization.Get("PluginAuthRestart");cancel.Content=Localization.Get("Close");cancel.IsEnabled=true;
         // The expiry text is used only when a QR code was actually shown. Otherwise the message
         // key is "ImporterError" plus the error name.
-        Ui.SetLine(status,error==PluginImportError.Expired&&challengeShown?Localization.Get("PluginAuthExpired"):Localization.Get("ImporterError"+error));
+        Ui.SetLine(status,error==PluginImportError.Timeout&&challengeShown?Localization.Get("PluginAuthExpired"):Localization.Get("ImporterError"+error));
         var detailText=detail is null?null:Localization.Localized("PluginAuthDetail_"+detail);
         Ui.SetLine(feedback,detailText);
     }

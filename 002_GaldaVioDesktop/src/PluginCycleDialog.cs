@@ -147,7 +147,7 @@ internal sealed class PluginCycleDialog : Window
             // no error.
             var value = entry.PackageMissing
                 ? Localization.Get("PluginPackageMissing")
-                : entry.Error == PluginImportError.AuthorizationExpired
+                : entry.Error == PluginImportError.Authorization
                     ? Localization.Get("ImporterErrorAuthorizationReconnect")
                     : entry.Error is null
                         ? Localization.Get("PluginResult" + entry.Status)

@@ -6,7 +6,7 @@ internal bool IsPicking{get;private set;}
 readonly List<Field>fields=new();
 internal PluginFields(PluginCycleSource source,bool oneTime,Func<bool>active){
 Spacing=8;var plugin=source.Plugin;var config=source.Configuration;foreach(var s in plugin.Settings){if(plugin.IsManagedSecret(s.Name))continue;
-var name=s.Name;var date=plugin.Id=="mesh"&&plugin.Authorization?.IdentityNamespace=="mos.ru"&&name=="start_date"&&s.Type==PluginSettingType.Text;var label=(date?Localization.Get("MeshStartDate"):s.Label)+(s.Required?" *":"");
+var name=s.Name;var date=plugin.Id=="mesh"&&plugin.Authorization?.IdentityNamespace=="mos.ru"&&name=="start_date"&&s.Type==PluginSettingType.String;var label=(date?Localization.Get("MeshStartDate"):s.Label)+(s.Required?" *":"");
 // In one-time mode only missing input is asked for: a secret is skipped once saved, and any other
 // setting is skipped if it is optional or already has a value.
 var value=config.Values.GetValueOrDefault(name);var hasSecret=config.SavedSecrets.Contains(name);if(oneTime&&(s.Type==PluginSettingType.Secret?hasSecret:!s.Required||value!=null))continue;
@@ -22,7 +22,7 @@ if(hasSecret){remove=new(){Content=Localization.Get("PluginRemoveSecret")};var b
 // IsPicking stops a second picker from opening while one is open. active() is checked again after
 // the await so that a closed form is left untouched. A file without a local path shows an error
 // instead.
-if(mesh!=null)row.Children.Add(mesh.View);else if(s.Type==PluginSettingType.FilePath){input.IsReadOnly=true;var error=Ui.Feedback("AppNegative");Ui.SetLine(error,null);var choose=Ui.Button(Localization.Get("ImportChooseFile"),async()=>{if(IsPicking||!active()||TopLevel.GetTopLevel(this)is not{} window)return;IsPicking=true;Ui.SetLine(error,null);try{foreach(var item in await window.StorageProvider.OpenFilePickerAsync(new(){Title=Localization.Get("ImportChooseFile")})){using(item)if(active()&&item.TryGetLocalPath() is{} path)input.Text=path;else if(active())Ui.SetLine(error,Localization.Get("PluginLocalFile"));}}catch(Exception){if(active())Ui.SetLine(error,Localization.Get("PluginLocalFile"));}finally{IsPicking=false;}});
+if(mesh!=null)row.Children.Add(mesh.View);else if(s.Type==PluginSettingType.File){input.IsReadOnly=true;var error=Ui.Feedback("AppNegative");Ui.SetLine(error,null);var choose=Ui.Button(Localization.Get("ImportChooseFile"),async()=>{if(IsPicking||!active()||TopLevel.GetTopLevel(this)is not{} window)return;IsPicking=true;Ui.SetLine(error,null);try{foreach(var item in await window.StorageProvider.OpenFilePickerAsync(new(){Title=Localization.Get("ImportChooseFile")})){using(item)if(active()&&item.TryGetLocalPath() is{} path)input.Text=path;else if(active())Ui.SetLine(error,Localization.Get("PluginLocalFile"));}}catch(Exception){if(active())Ui.SetLine(error,Localization.Get("PluginLocalFile"));}finally{IsPicking=false;}});
 var clear=Ui.Button(Localization.Get("PluginClearFile"),()=>input.Text="");row.Children.Add(input);row.Children.Add(Ui.Horizontal(8,choose,clear));row.Children.Add(error);}else row.Children.Add(input);if(remove!=null)row.Children.Add(remove);
 fields.Add(new(s,input,Remove:remove,Date:mesh,MeshDate:date));}
 if(oneTime)return;var current=plugin.Settings.Where(item=>item.Type==PluginSettingType.Secret).Select(item=>item.Name).ToHashSet(StringComparer.Ordinal);
@@ -33,7 +33,7 @@ internal bool TryRead(bool oneTime,out Dictionary<string,object?>values,out Dict
 values=new(StringComparer.Ordinal);secrets=new(StringComparer.Ordinal);invalidLabel=null;
 foreach(var field in fields){var setting=field.Setting;var text=field.Date?.Text??field.Text?.Text??"";object? value=null;var valid=true;
 switch(setting.Type){case PluginSettingType.Boolean:if(field.Include is null or{IsChecked:true})value=field.Switch!.IsChecked==true;break;
-case PluginSettingType.Number:if(text.Length>0){if(long.TryParse(text,NumberStyles.Integer,CultureInfo.InvariantCulture,out var number))value=number;else valid=false;}break;
+case PluginSettingType.Integer:if(text.Length>0){if(long.TryParse(text,NumberStyles.Integer,CultureInfo.InvariantCulture,out var number))value=number;else valid=false;}break;
 // Secrets are never put into values; they are only checked here. Text with a NUL character is
 // rejected, and in one-time mode a required secret must not be empty.
 case PluginSettingType.Secret:if(!text.Contains('\0')&&(!oneTime||!setting.Required||text.Length>0))continue;valid=false;break;

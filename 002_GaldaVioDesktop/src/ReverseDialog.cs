@@ -35,7 +35,7 @@ internal sealed class ReverseDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var stack = new StackPanel { Margin = new Thickness(24), Spacing = 12 };
         var amount = Ui.Text(null, 14, FontWeight.SemiBold);
-        Ui.SetAmount(amount, spend.Amount, positive: false);
+        Ui.SetAmount(amount, spend.Amount, signed: false);
         var date = Ui.Text(Ui.OriginalSpendDate(spend.PostedAt), 14, FontWeight.Normal);
         stack.Children.Add(Ui.Horizontal(10, date, amount));
         var comment = Ui.Text(Localization.Format("CommentPrefix", string.IsNullOrWhiteSpace(spend.Comment) ? Localization.Get("NoComment") : spend.Comment!), 14, FontWeight.Normal);

@@ -12,7 +12,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using GaldaVio.Core.Data;
-using GaldaVio.Core.Sync;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GaldaVio.Desktop;
 
@@ -42,7 +42,7 @@ internal static class Ui
 
     /// <summary>Shows informative feedback without permitting an undersized
     /// localization or display scale to clip the sentence invisibly.</summary>
-    internal static void SetLine(TextBlock label, string? text)
+    internal static void SetLine(TextBlock label, string? text = null)
     {
         label.Text = text;
         // Only null or empty hides the line; whitespace-only text stays visible.
@@ -59,17 +59,17 @@ internal static class Ui
         return value;
     }
 
-    internal static Border Card(Control child, Thickness padding, bool featured = false)
+    internal static Border Card(Control child, Thickness padding, bool raised = false)
     {
         var value = new Border { Child = child, Padding = padding, CornerRadius = new CornerRadius(13), BorderThickness = new Thickness(1) };
-        // A featured card uses one brush for background and border, so the border vanishes. The
-        // 1px thickness stays, so featured and plain cards keep the same size.
-        value.Bind(Border.BackgroundProperty, Resource(featured ? AccentSoft : Surface));
-        value.Bind(Border.BorderBrushProperty, Resource(featured ? AccentSoft : Line));
+        // A raised card uses one brush for background and border, so the border vanishes. The
+        // 1px thickness stays, so raised and plain cards keep the same size.
+        value.Bind(Border.BackgroundProperty, Resource(raised ? AccentSoft : Surface));
+        value.Bind(Border.BorderBrushProperty, Resource(raised ? AccentSoft : Line));
         return value;
     }
 
-    internal static Border IconTile(string glyph, int size)
+    internal static Border IconTile(string glyph, int size = 36)
     {
         // The icon is half the tile, by integer division: 40 gives 20, and 41 also gives 20.
         var border = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(10), VerticalAlignment = VerticalAlignment.Center, Child = Icon(glyph, size / 2, AccentInk) };
@@ -93,12 +93,12 @@ internal static class Ui
         return viewbox;
     }
 
-    internal static Button Button(string caption, Action action, string? glyph = null, bool accent = false)
+    internal static Button Button(string caption, Action action, string? glyph = null, bool accent = false, bool showText = true)
     {
         var button = new Button { Content = caption, Padding = new Thickness(12, 7) };
         if (glyph is not null)
         {
-            button.Content = Horizontal(7, Icon(glyph), new TextBlock { Text = caption });
+            button.Content = showText ? Horizontal(7, Icon(glyph), new TextBlock { Text = caption }) : Icon(glyph);
             // Once the content is a panel rather than a string, the caption is set as the
             // accessible name explicitly.
             AutomationProperties.SetName(button, caption);
@@ -108,16 +108,17 @@ internal static class Ui
         return button;
     }
 
-    internal static Button DialogButton(string caption, Action action, string? glyph = null, bool accent = false,
-        bool danger = false)
+    internal static Button DialogButton(string caption, Action action, string? glyph = null, bool primary = false,
+        bool destructive = false, bool isDefault = false)
     {
-        // Danger wins over accent, so a button never carries both classes.
-        var button = Button(caption, action, glyph, accent && !danger);
+        // Destructive wins over primary, so a button never carries both classes.
+        var button = Button(caption, action, glyph, primary && !destructive);
+        button.IsDefault = isDefault;
         button.MinWidth = 104;
         button.MinHeight = 36;
         button.Padding = new Thickness(14, 7);
         button.VerticalAlignment = VerticalAlignment.Center;
-        if (danger) button.Classes.Add("danger");
+        if (destructive) button.Classes.Add("danger");
         return button;
     }
 
@@ -150,7 +151,7 @@ internal static class Ui
         return footer;
     }
 
-    internal static TextBox Input(string value) =>
+    internal static TextBox Input(string value = "") =>
         new() { Text = value, MinHeight = 34 };
 
     // Date parsing and formatting are presentation-boundary policy rather than
@@ -219,10 +220,10 @@ internal static class Ui
     // Sign is metadata rather than prose: every operation direction has a
     // non-color companion, so accessibility modes and color-vision deficiency
     // do not depend on green/red perception alone.
-    internal static void SetAmount(TextBlock label, long amount, bool explicitSign = false)
+    internal static void SetAmount(TextBlock label, long amount, bool signed = false)
     {
         // The tooltip carries the text so a clipped amount can still be read in full.
-        label.Text = Amount(amount, explicitSign);
+        label.Text = Amount(amount, signed);
         ToolTip.SetTip(label, label.Text);
         // Zero sets neither class, so it is styled as neutral.
         label.Classes.Set("positive", amount > 0);
@@ -233,8 +234,8 @@ internal static class Ui
     /// Invariant culture gives no group separators: Amount(1500, true) is "+1500 " plus the unit,
     /// and -25 gives "-25 " plus the unit. Zero never gets a sign.
     /// </summary>
-    internal static string Amount(long amount, bool explicitSign = false) =>
-        (explicitSign && amount > 0 ? "+" : "") + amount.ToString(System.Globalization.CultureInfo.InvariantCulture)
+    internal static string Amount(long amount, bool signed = false) =>
+        (signed && amount > 0 ? "+" : "") + amount.ToString(System.Globalization.CultureInfo.InvariantCulture)
         + " " + Localization.Get("Unit");
 
     internal static string DateTimeText(DateTimeOffset date) => dateFormat.Display(date);
