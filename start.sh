@@ -19,7 +19,6 @@ dotnet publish 001_GaldaVioLauncher -c Release -o "$root" --nologo -v q -clp:Err
 dotnet publish 004_MeshImporter -c Release -o "$root/plugins/mesh" --nologo -v q -clp:ErrorsOnly
 cp 004_MeshImporter/plugin.json "$root/plugins/mesh/plugin.json"
 cp "$root/app/GaldaVio.Desktop" "$root/app/GaldaVio.Desktop.exe"
-gcc -shared -fPIC -O2 -o "$root/user32.dll" stubs/user32/user32.c
 
 "$root/GaldaVio.Launcher"
 # The launcher returns as soon as the desktop has started; wait for the desktop to exit.
