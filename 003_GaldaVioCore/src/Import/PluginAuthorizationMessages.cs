@@ -59,10 +59,10 @@ internal sealed class PluginAuthorizationMessages : IDisposable
                         return PluginResponse.Invalid("invalid_challenge");
                     challenged = true;
                     // A challenge that is not answered within 5 seconds of its expiry ends the
-                    // exchange as Timeout.
+                    // exchange as Timeout; one that outlasts the whole exchange leaves that limit.
                     var left = expires - DateTimeOffset.UtcNow + TimeSpan.FromSeconds(5);
                     if (left <= TimeSpan.Zero) deadline.Cancel();
-                    else deadline.CancelAfter(left);
+                    else if (left < PluginProcess.AuthorizationTimeout) deadline.CancelAfter(left);
                     update?.Invoke(new PluginQrChallenge(expires, size.Value, modules));
                     return null;
                 case "status" when root.Only([.. envelope, "state"]):

@@ -55,7 +55,7 @@ internal sealed partial class MeshClient : IDisposable
     }
 
     private MeshClient(CookieContainer cookies)
-        : this(new SocketsHttpHandler { CookieContainer = cookies, AllowAutoRedirect = false, MaxResponseDrainSize = 0 }, cookies, MarkSchema.Production)
+        : this(new SocketsHttpHandler { CookieContainer = cookies, AllowAutoRedirect = false, MaxResponseDrainSize = 0, ConnectCallback = AddressOverride() }, cookies, MarkSchema.Production)
     {
     }
 
