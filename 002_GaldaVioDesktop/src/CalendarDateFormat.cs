@@ -34,7 +34,8 @@ internal sealed class CalendarDateFormat
 
     internal string Display(DateOnly date) => date.ToString(pattern, CultureInfo.InvariantCulture);
 
-    internal string Display(DateTimeOffset moment) => moment.ToString(pattern + " HH:mm", CultureInfo.InvariantCulture);
+    /// <summary>The moment in this machine's time zone.</summary>
+    internal string Display(DateTimeOffset moment) => moment.ToLocalTime().ToString(pattern + " HH:mm", CultureInfo.InvariantCulture);
 
     private static string Automatic(string language)
     {

@@ -256,9 +256,7 @@ public sealed class MeshService : IAsyncDisposable
         await using var service = await StartAsync(Option("--data", Path.Combine(here, "data.json")),
             Path.GetFullPath(Option("--ca", "mesh-stub-ca.pem")), int.Parse(Option("--port", "8443")));
         Console.WriteLine($"Diary stand-in on {service.Address}; trust {Path.GetFullPath(Option("--ca", "mesh-stub-ca.pem"))}");
-        var done = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => done.TrySetResult();
-        await done.Task;
+        // Ctrl+C or SIGTERM stops it.
+        await service.app.WaitForShutdownAsync();
     }
 }

@@ -23,7 +23,7 @@ public class DesktopTests
     {
         Assert.Equal("dmy", new CalendarDateFormat(null, "ru").Code);
         Assert.Equal("mdy", new CalendarDateFormat(null, "en").Code);
-        Assert.Equal("13.12.2026 09:05", new CalendarDateFormat(null, "ru").Display(new DateTimeOffset(2026, 12, 13, 9, 5, 0, TimeSpan.Zero)));
+        Assert.Equal("13.12.2026 09:05", new CalendarDateFormat(null, "ru").Display(new DateTimeOffset(new DateTime(2026, 12, 13, 9, 5, 0, DateTimeKind.Local))));
     }
 
     [Fact]
