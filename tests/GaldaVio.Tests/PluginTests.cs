@@ -95,6 +95,11 @@ public class PluginTests
             new Dictionary<string, object?>(), new Dictionary<string, char[]?> { ["mesh_access_token"] = "x".ToCharArray() }));
         Assert.True(t.Store.TrySetSourceEnabled(id, true, Now));
         Assert.True(t.Store.GetExternalSources().Single().Enabled);
+        // The source's plug-in is replaced by one that needs no sign-in.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(t.Folder, "plugins", "x")).FullName, "plugin.json"), "{" + Valid + "}");
+        var other = PluginDiscovery.Discover(t.Folder).Plugins.Single(p => p.Id == "x1");
+        Assert.Equal(id, t.Store.TryConnectPlugin(other, Now, id));
+        Assert.Equal(("x1", false), (t.Store.GetExternalSources().Single().ImporterId, t.Store.GetExternalSources().Single().RequiresAuthorization));
         Assert.True(t.Store.TryDeleteSource(id));
         Assert.Empty(t.Store.GetExternalSources());
     }
