@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text;
 using GaldaVio.Core.Import;
 
@@ -53,6 +54,20 @@ public class CsvImportTests
         Assert.Equal([2, 5], preview.Errors.Where(e => e.Code == "duplicate_external_id").Select(e => e.LineNumber));
         Assert.Empty(t.Store.GetOverview().Grades);
         Assert.Empty(t.Store.GetImportSources());
+    }
+
+    [Fact]
+    public void ALineIsBoundToARecordThatHadNoExternalId()
+    {
+        using var t = new TestStore();
+        StoreTests.ImportCsv(t.Store, Header + "2026-03-02;Maths;5;;\n", new ImportRequest(ImportMode.Partial, NewSourceName: "School"));
+        var request = new ImportRequest(ImportMode.Partial, SourceId: t.Store.GetImportSources().Single().Id);
+        var input = Read(Header + "2026-03-02;Maths;5;a1;\n");
+        var candidate = Assert.Single(Assert.Single(t.Store.PreviewImport(request, input, Now).Items).BindingCandidates);
+        var result = StoreTests.ImportCsv(t.Store, Header + "2026-03-02;Maths;5;a1;\n",
+            request with { Bindings = ImmutableDictionary<int, long>.Empty.Add(2, candidate.RecordId) });
+        Assert.Equal((1, 0), (result.BoundCount, result.NewCount));
+        Assert.Single(t.Store.GetOverview().Grades);
     }
 
     [Theory]
