@@ -15,7 +15,8 @@ public class CsvImportTests
     public void FirstImportOfANewFile()
     {
         using var t = new TestStore();
-        var result = StoreTests.ImportCsv(t.Store, Header + "2026-03-02;Maths;5;a1;test\n2026-03-03;Art;2;a2;\n",
+        // The file starts with a byte order mark, as the export writes it.
+        var result = StoreTests.ImportCsv(t.Store, "\uFEFF" + Header + "2026-03-02;Maths;5;a1;test\n2026-03-03;Art;2;a2;\n",
             new ImportRequest(ImportMode.Partial, NewSourceName: "School"));
         Assert.Equal((2, 1L), (result.NewCount, result.Pending));
         var grades = t.Store.GetOverview().Grades;

@@ -21,7 +21,9 @@ public static class CsvGradeReader
         var records = new List<ImportGradeRecord>();
         var errors = new List<ImportError>();
         var rows = new List<ImportRow>();
-        using var reader = new StreamReader(input, new UTF8Encoding(false, true), detectEncodingFromByteOrderMarks: false, leaveOpen: true);
+        // An encoding with a preamble makes the reader skip a leading byte order mark; the second
+        // argument makes invalid bytes throw.
+        using var reader = new StreamReader(input, new UTF8Encoding(true, true), detectEncodingFromByteOrderMarks: false, leaveOpen: true);
         using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture)
         {
             Delimiter = ";",
@@ -38,6 +40,8 @@ public static class CsvGradeReader
             }
             else
             {
+                var hasExternalId = header.Contains("external_id");
+                var hasComment = header.Contains("comment");
                 while (csv.Read())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -48,8 +52,8 @@ public static class CsvGradeReader
                         csv.GetField("date"),
                         csv.GetField("subject"),
                         int.TryParse(grade, NumberStyles.None, CultureInfo.InvariantCulture, out var value) ? value : null,
-                        header.Contains("external_id") ? csv.GetField("external_id") : null,
-                        header.Contains("comment") ? csv.GetField("comment") : null,
+                        hasExternalId ? csv.GetField("external_id") : null,
+                        hasComment ? csv.GetField("comment") : null,
                         errors.Add,
                         rows,
                         otherNull: csv.Parser.Record?.Any(field => field.Contains('\0')) == true);
