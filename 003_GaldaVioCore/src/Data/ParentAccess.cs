@@ -166,9 +166,7 @@ public sealed class ParentAccess
         // A correct PIN resets failures even if entry then fails.
         lock (sessionGate) failures = 0;
         // Do not derive importer secret wrapping while holding the session lock.
-        using var saltCommand = SqliteDatabase.Command(
-            connection, "SELECT importer_secret_salt FROM settings WHERE id = 1;");
-        var salt = saltCommand.ExecuteScalar() as byte[];
+        var salt = ReadSalt();
         // A missing or wrong-length salt still unlocks, but secret encryption and decryption then
         // throw CryptographicException.
         byte[]? derived = salt is { Length: 16 } ? ImporterSecrets.DeriveKey(pin.AsSpan(), salt) : null;
@@ -201,9 +199,7 @@ public sealed class ParentAccess
         if (!Valid(currentPin) || !Verify(stored, currentPin)) return Fail();
         lock (sessionGate) failures = 0;
         if (!Valid(newPin) || newPin != repeatPin) return PinAttempt.Incorrect;
-        using var saltCommand = SqliteDatabase.Command(
-            connection, "SELECT importer_secret_salt FROM settings WHERE id = 1;");
-        byte[]? oldKey = saltCommand.ExecuteScalar() is byte[] { Length: ImporterSecrets.SaltSize } oldSalt
+        byte[]? oldKey = ReadSalt() is { Length: ImporterSecrets.SaltSize } oldSalt
             ? ImporterSecrets.DeriveKey(currentPin.AsSpan(), oldSalt) : null;
         var salt = RandomNumberGenerator.GetBytes(ImporterSecrets.SaltSize);
         byte[]? derived = ImporterSecrets.DeriveKey(newPin.AsSpan(), salt);
@@ -422,6 +418,13 @@ public sealed class ParentAccess
             finally { CryptographicOperations.ZeroMemory(actual); }
         }
         catch (FormatException error) { throw new InvalidDataException("Invalid PIN hash.", error); }
+    }
+
+    private byte[]? ReadSalt()
+    {
+        using var command = SqliteDatabase.Command(
+            connection, "SELECT importer_secret_salt FROM settings WHERE id = 1;");
+        return command.ExecuteScalar() as byte[];
     }
 
     private string? ReadHash(SqliteTransaction? tx = null)

@@ -25,12 +25,9 @@ public static partial class PluginDiscovery
             byte[] bytes;
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                // One byte past the limit tells an oversized manifest apart from one at the limit.
-                bytes = new byte[MaxManifestBytes + 1];
-                int length = 0, read;
-                while (length < bytes.Length && (read = stream.Read(bytes, length, bytes.Length - length)) > 0) length += read;
-                if (length > MaxManifestBytes) return new(name, Error: PluginDiscoveryError.InvalidManifest);
-                Array.Resize(ref bytes, length);
+                if (stream.Length > MaxManifestBytes) return new(name, Error: PluginDiscoveryError.InvalidManifest);
+                bytes = new byte[stream.Length];
+                stream.ReadExactly(bytes);
             }
             using var document = PluginJson.Parse(bytes);
             var manifest = document.RootElement;
