@@ -10,6 +10,9 @@ cd "$(dirname "$0")"
 root=$(realpath -m "${GALDAVIO_ROOT:-portable}")
 
 if [[ -z "${DISPLAY:-}" && -z "${GALDAVIO_NO_XVFB:-}" ]]; then
+    if ! command -v xvfb-run >/dev/null; then
+        apt-get update -qq && apt-get install -y -qq xvfb
+    fi
     exec xvfb-run -a -s "-screen 0 1400x900x24" env GALDAVIO_NO_XVFB=1 "$0" "$@"
 fi
 
