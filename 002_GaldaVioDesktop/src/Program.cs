@@ -127,7 +127,7 @@ internal sealed class PinDialog : Window
         if (busy) { prompt.Text = Localization.Get("PinWorking"); return; }
         // The one-second timer brings this check back, so partial entries are wiped if unlocking
         // lapses mid-change.
-        if (mode == Mode.Change && !access.IsUnlocked) { current = input = first = ""; masked.Text = "○ ○ ○ ○"; prompt.Text = Localization.Get("ParentLocked"); return; }
+        if (mode == Mode.Change && !access.IsUnlocked) { current = input = first = ""; step = 0; masked.Text = "○ ○ ○ ○"; prompt.Text = Localization.Get("ParentLocked"); return; }
         prompt.Text = Localization.Get(mode == Mode.Setup ? step == 0 ? "PinSetupPrompt" : "PinRepeatPrompt" : mode == Mode.Change ? step == 0 ? "PinCurrentPrompt" : step == 1 ? "PinNewPrompt" : "PinRepeatPrompt" : "PinEnterPrompt");
         TimeSpan remaining = access.LockoutRemaining;
         // Rounding up shows 3 for 2.3 seconds left, so 0 never appears while still locked. When

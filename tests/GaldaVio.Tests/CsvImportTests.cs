@@ -81,11 +81,11 @@ public class CsvImportTests
     public void AnExportedMarksFileReadsBack()
     {
         using var t = new TestStore();
-        t.Store.AddManualGrade(new(2026, 3, 2), "Maths", 4, Now, "note");
+        t.Store.AddManualGrade(new(2026, 3, 2), "Maths", 4, Now, "-note");
         var folder = Directory.CreateDirectory(Path.Combine(t.Folder, "out")).FullName;
         t.Store.ExportCsv(folder);
         using var file = File.OpenRead(Path.Combine(folder, "marks.csv"));
         var record = Assert.Single(CsvGradeReader.Read(file).Records);
-        Assert.Equal(new ImportGradeRecord(2, new(2026, 3, 2), "Maths", 4, null, "note"), record);
+        Assert.Equal(new ImportGradeRecord(2, new(2026, 3, 2), "Maths", 4, null, "-note"), record);
     }
 }

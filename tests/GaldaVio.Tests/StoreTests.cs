@@ -250,7 +250,7 @@ public class StoreTests
     {
         using var t = new TestStore();
         t.Store.SetDelayDays(0);
-        t.Store.AddManualGrade(Today, "Maths", 5, Now);
+        t.Store.AddManualGrade(Today, "Maths", 5, Now, "=1+1");
         t.Store.AddManualGrade(Today.AddDays(-40), "Art", 4, Now);
         var folder = Directory.CreateDirectory(Path.Combine(t.Folder, "export")).FullName;
         var result = t.Store.ExportCsv(folder, Today.AddDays(-1), Today, timeZone: TimeZoneInfo.Utc);
@@ -258,6 +258,7 @@ public class StoreTests
         var marks = File.ReadAllLines(Path.Combine(folder, "marks.csv"));
         Assert.StartsWith("\uFEFFmark_id;date;subject", marks[0]);
         Assert.Contains(";Maths;Maths;5;manual;", marks[1]);
+        Assert.EndsWith(";'=1+1", marks[1]);
         var operations = File.ReadAllLines(Path.Combine(folder, "operations.csv"));
         Assert.EndsWith(";accrual;1;3;2;2;3;;;", operations[2]);
         Assert.Throws<IOException>(() => t.Store.ExportCsv(folder));

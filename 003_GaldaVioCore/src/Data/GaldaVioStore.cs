@@ -462,8 +462,8 @@ ORDER BY o.grade_date DESC, r.mark_id DESC;
         // The UTF-8 output starts with a byte order mark. throwOnInvalidBytes makes an unpaired
         // surrogate throw instead of being silently replaced.
         using var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true, throwOnInvalidBytes: true));
-        // The delimiter is a semicolon, and formatting uses the invariant culture. Field text is
-        // written as stored, with no injection escaping.
+        // The delimiter is a semicolon, and formatting uses the invariant culture. WriteColumns
+        // escapes text that a spreadsheet would take for a formula.
         using var csv = new CsvWriter(writer, new CsvConfiguration(CultureInfo.InvariantCulture) { Delimiter = ";", InjectionOptions = InjectionOptions.None });
         return write(csv);
     }
@@ -550,9 +550,11 @@ ORDER BY o.id;
     private static void WriteColumns(CsvWriter csv, SqliteDataReader row, int start, int end)
     {
         // end is exclusive. NULL becomes an empty field, and the invariant culture keeps numbers
-        // free of group separators and decimal commas.
+        // free of group separators and decimal commas. Text starting with a formula character gets
+        // a leading apostrophe, which CsvGradeReader drops; numbers keep their sign.
         for (var i = start; i < end; i++)
-            csv.WriteField(row.IsDBNull(i) ? null : Convert.ToString(row.GetValue(i), CultureInfo.InvariantCulture));
+            csv.WriteField(row.IsDBNull(i) ? null : row.GetValue(i) is string text && text.Length > 0 && GaldaVio.Core.Import.CsvGradeReader.FormulaStart.Contains(text[0])
+                ? "'" + text : Convert.ToString(row.GetValue(i), CultureInfo.InvariantCulture));
     }
 
     public IReadOnlyList<string> GetSubjectsForSchoolYear(DateOnly date)

@@ -14,6 +14,9 @@ namespace GaldaVio.Core.Import;
 public static class CsvGradeReader
 {
     private static readonly string[] Required = ["date", "subject", "grade"];
+    /// <summary>First characters that make a spreadsheet read a field as a formula; the export
+    /// writes such text after an apostrophe.</summary>
+    internal const string FormulaStart = "=+-@\t\r";
 
     public static GradeReadResult Read(Stream input, CancellationToken cancellationToken = default)
     {
@@ -42,6 +45,8 @@ public static class CsvGradeReader
             {
                 var hasExternalId = header.Contains("external_id");
                 var hasComment = header.Contains("comment");
+                // Text fields lose the apostrophe that the export puts before a formula character.
+                string? Text(string name) { var text = csv.GetField(name); return text is ['\'', var first, ..] && FormulaStart.Contains(first) ? text[1..] : text; }
                 while (csv.Read())
                 {
                     cancellationToken.ThrowIfCancellationRequested();
@@ -50,10 +55,10 @@ public static class CsvGradeReader
                     var record = ImportValidation.ReadRecord(
                         line,
                         csv.GetField("date"),
-                        csv.GetField("subject"),
+                        Text("subject"),
                         int.TryParse(grade, NumberStyles.None, CultureInfo.InvariantCulture, out var value) ? value : null,
-                        hasExternalId ? csv.GetField("external_id") : null,
-                        hasComment ? csv.GetField("comment") : null,
+                        hasExternalId ? Text("external_id") : null,
+                        hasComment ? Text("comment") : null,
                         errors.Add,
                         rows,
                         otherNull: csv.Parser.Record?.Any(field => field.Contains('\0')) == true);
