@@ -1,6 +1,6 @@
 /*
  * Stand-in for user32.dll's MessageBoxW, which exists only on Windows. The launcher
- * (001_GaldaVioLauncher/src/Program.cs) reports its errors through it; here the caption and the
+ * (GaldaVio.Launcher/src/Program.cs) reports its errors through it; here the caption and the
  * text go to standard error instead of a message box. Built as a shared object named user32.dll,
  * placed beside the launcher, where its DllImport finds it.
  */

@@ -7,7 +7,7 @@ public class LauncherTests
     [Fact]
     public void WithoutAppFolderTheLauncherSaysSoAndExitsOne()
     {
-        var built = Path.Combine(PluginTests.RepoRoot, "001_GaldaVioLauncher", "bin",
+        var built = Path.Combine(PluginTests.RepoRoot, "GaldaVio.Launcher", "bin",
             new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent!.Name, "net10.0");
         var root = Directory.CreateTempSubdirectory("galdavio-launcher-").FullName;
         try
