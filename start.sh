@@ -19,8 +19,8 @@ fi
 mkdir -p "$root/app" "$root/plugins/mesh"
 dotnet publish 002_GaldaVioDesktop -c Release -o "$root/app" --nologo -v q -clp:ErrorsOnly
 dotnet publish GaldaVio.Launcher -c Release -o "$root" --nologo -v q -clp:ErrorsOnly
-dotnet publish 004_MeshImporter -c Release -o "$root/plugins/mesh" --nologo -v q -clp:ErrorsOnly
-cp 004_MeshImporter/plugin.json "$root/plugins/mesh/plugin.json"
+dotnet publish GaldaVio.MeshImporter -c Release -o "$root/plugins/mesh" --nologo -v q -clp:ErrorsOnly
+cp GaldaVio.MeshImporter/plugin.json "$root/plugins/mesh/plugin.json"
 cp "$root/app/GaldaVio.Desktop" "$root/app/GaldaVio.Desktop.exe"
 
 "$root/GaldaVio.Launcher"

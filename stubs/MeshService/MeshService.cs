@@ -1,6 +1,6 @@
 // Stand-in for the online school diary's web service (the hosts school.mos.ru and login.mos.ru),
 // which this machine cannot reach. It answers the requests that the diary importer
-// (004_MeshImporter, MeshClient) makes, the way MeshClient expects them: the login redirect page,
+// (GaldaVio.MeshImporter, MeshClient) makes, the way MeshClient expects them: the login redirect page,
 // the QR login (confirmed when the link in the QR code is opened, as a phone would), the tokens it
 // issues and rotates, the profile, the token refresh and the marks of one child for the asked
 // period, from a data file of children and marks. It serves HTTPS on 127.0.0.1 with a certificate

@@ -31,7 +31,7 @@ public class DiaryTests
             diary.Service = await MeshService.StartAsync(data, diary.ca);
             Environment.SetEnvironmentVariable("SSL_CERT_FILE", diary.ca);
             Environment.SetEnvironmentVariable("GALDAVIO_MESH_ADDRESS", diary.Service.Address);
-            var built = Path.GetDirectoryName(typeof(DiaryTests).Assembly.Location)!.Replace("tests/GaldaVio.Tests", "004_MeshImporter");
+            var built = Path.GetDirectoryName(typeof(DiaryTests).Assembly.Location)!.Replace("tests/GaldaVio.Tests", "GaldaVio.MeshImporter");
             var folder = Directory.CreateDirectory(Path.Combine(diary.T.Folder, "plugins", "mesh")).FullName;
             foreach (var file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             diary.Plugin = PluginDiscovery.Discover(diary.T.Folder).Plugins.Single();

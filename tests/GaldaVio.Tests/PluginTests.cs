@@ -11,7 +11,7 @@ public class PluginTests
     internal static ImportPlugin Manifest(string root)
     {
         var folder = Directory.CreateDirectory(Path.Combine(root, "plugins", "mesh")).FullName;
-        File.Copy(Path.Combine(RepoRoot, "004_MeshImporter", "plugin.json"), Path.Combine(folder, "plugin.json"), true);
+        File.Copy(Path.Combine(RepoRoot, "GaldaVio.MeshImporter", "plugin.json"), Path.Combine(folder, "plugin.json"), true);
         return PluginDiscovery.Discover(root).Plugins.Single();
     }
 
