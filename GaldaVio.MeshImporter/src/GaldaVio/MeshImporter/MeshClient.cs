@@ -215,7 +215,8 @@ internal sealed partial class MeshClient : IDisposable
     }
 
     /// <summary>
-    /// NonBacktracking keeps matching linear on arbitrary page bodies.
+    /// Matches a `url=` attribute and captures its value. NonBacktracking keeps matching linear on
+    /// arbitrary page bodies.
     /// </summary>
     [GeneratedRegex("\\burl\\s*=\\s*['\"]?([^'\"\\s<>;]+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking)]
     private static partial Regex RedirectFromHtml();

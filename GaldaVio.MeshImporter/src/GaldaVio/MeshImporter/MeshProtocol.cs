@@ -167,7 +167,6 @@ internal static class MeshProtocol
                         new MeshError("invalid_response"),
                     _ => new MeshError("internal_error")
                 });
-                var failure = known;
                 try
                 {
                     // This gets its own short timeout because the request token may already be
@@ -178,7 +177,7 @@ internal static class MeshProtocol
                     await WriteAsync(
                         stdout, request, new Payload(
                         request.Action == "authorize" ? "failed" : null,
-                        Error: new(failure.Code, failure.Detail)
+                        Error: new(known.Code, known.Detail)
                         ), timeout.Token
                     );
                 }
@@ -293,7 +292,7 @@ internal static class MeshProtocol
         MeshClient client, Request request, string access, CancellationToken token
     )
     {
-        // Only fetch sets sourceStorage; the identity must belong to the children the tokens can
+        // Only fetch passes isFetch; the identity must belong to the children the tokens can
         // see.
         var children = await client.GetChildrenAsync(
             access, labels: false, isFetch: request.Action == "fetch", token
