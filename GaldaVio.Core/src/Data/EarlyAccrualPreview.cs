@@ -1,5 +1,4 @@
 using static GaldaVio.Core.Data.GaldaVioStore;
-using GradeLedger = GaldaVio.Core.Data.GradeLedger;
 
 namespace GaldaVio.Core.Data;
 

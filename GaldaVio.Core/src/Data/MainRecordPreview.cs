@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Text.Json;
 using CsvHelper;
 using Microsoft.Data.Sqlite;
-using GradeLedger = GaldaVio.Core.Data.GradeLedger;
 
 namespace GaldaVio.Core.Data;
 
