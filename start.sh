@@ -17,7 +17,7 @@ if [[ -z "${DISPLAY:-}" && -z "${GALDAVIO_NO_XVFB:-}" ]]; then
 fi
 
 mkdir -p "$root/app" "$root/plugins/mesh"
-dotnet publish 002_GaldaVioDesktop -c Release -o "$root/app" --nologo -v q -clp:ErrorsOnly
+dotnet publish GaldaVio.Desktop -c Release -o "$root/app" --nologo -v q -clp:ErrorsOnly
 dotnet publish GaldaVio.Launcher -c Release -o "$root" --nologo -v q -clp:ErrorsOnly
 dotnet publish GaldaVio.MeshImporter -c Release -o "$root/plugins/mesh" --nologo -v q -clp:ErrorsOnly
 cp GaldaVio.MeshImporter/plugin.json "$root/plugins/mesh/plugin.json"
