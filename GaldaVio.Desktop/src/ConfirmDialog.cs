@@ -11,7 +11,7 @@ namespace GaldaVio.Desktop;
 /// </summary>
 sealed class ConfirmDialog : Window {
     internal ConfirmDialog(ParentAccess parent, string title, string message, string actionKey = "Delete",
-        string? glyph = "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17") {
+        string? glyph = Glyph.Delete) {
         Title = title; Width = 420; SizeToContent = SizeToContent.Height; MinWidth = 420; MinHeight = 150;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var stack = new StackPanel { Margin = new(24), Spacing = 18 };

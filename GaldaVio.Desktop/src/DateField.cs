@@ -44,7 +44,7 @@ sealed class DateField {
             }
         };
         // The empty handler does nothing; the flyout opens from the Click subscription below.
-        var pickDate = Ui.Button("", () => { }, "M4 5 H20 V21 H4 Z M4 10 H20 M8 3 V7 M16 3 V7", showText: false);
+        var pickDate = Ui.Button("", () => { }, Glyph.Calendar, showText: false);
         pickDate.Click += (_, _) => picker.ShowAt(pickDate);
         pickDate.MinHeight = 36;
         ToolTip.SetTip(pickDate, Localization.Get("PickDate"));

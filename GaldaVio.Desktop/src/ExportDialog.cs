@@ -27,11 +27,11 @@ sealed class ExportDialog : Window {
         var dateHint = Ui.Text(Localization.Get("ExportDateHint"), 13, color: "AppMuted"); dateHint.TextWrapping = TextWrapping.Wrap;
         var csvHint = Ui.Text(Localization.Get("ExportTextHint"), 13, color: "AppMuted"); csvHint.TextWrapping = TextWrapping.Wrap;
         browse = Ui.DialogButton(Localization.Get("ExportChooseFolder"), ChooseFolder);
-        export = Ui.DialogButton(Localization.Get("ExportAction"), Export, "M5 12 L10 17 L19 7", true);
+        export = Ui.DialogButton(Localization.Get("ExportAction"), Export, Glyph.Check, true);
         close = Ui.DialogButton(Localization.Get("Close"), Close); close.IsCancel = true;
         var footer = Ui.DialogFooter(close, export);
         var stack = new StackPanel { Margin = new(20), Spacing = 12 };
-        stack.Children.Add(Ui.Horizontal(10, Ui.IconTile("M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12", 36), Ui.Text(Title, 23, FontWeight.SemiBold)));
+        stack.Children.Add(Ui.Horizontal(10, Ui.IconTile(Glyph.Grades, 36), Ui.Text(Title, 23, FontWeight.SemiBold)));
         stack.Children.Add(browse); stack.Children.Add(folder);
         stack.Children.Add(Ui.Horizontal(8, Ui.Text(Localization.Get("From"), 14), from.View, Ui.Text(Localization.Get("To"), 14), to.View));
         stack.Children.Add(dateHint); stack.Children.Add(csvHint);

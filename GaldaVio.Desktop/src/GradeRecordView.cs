@@ -112,7 +112,7 @@ sealed class HelpDialog : Window
                 GaldaVio.Core.Diagnostics.TechnicalLog.Current?.Error("OPERATION_FAILED", error, "operation=copy_help");
                 Ui.SetLine(feedback, copyCaption);
             }
-        }, "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12");
+        }, Glyph.Grades);
         Button close = Ui.DialogButton(closeCaption, Close);
         // Marking Close as cancel lets Escape close the dialog.
         close.IsCancel = true;

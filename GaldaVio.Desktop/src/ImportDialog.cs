@@ -95,9 +95,9 @@ internal sealed class ImportDialog : Window
                 period = Ui.Horizontal(7, Ui.Text(Localization.Get("From")), from.View, Ui.Text(Localization.Get("To")), to.View))
         } };
         previewButton = Ui.DialogButton(Localization.Get("ImportPreview"), Preview,
-            "M2 12 Q12 -1 22 12 Q12 25 2 12 Z M15 12 A3 3 0 1 1 9 12 A3 3 0 1 1 15 12");
+            Glyph.Eye);
         confirmButton = Ui.DialogButton(Localization.Get("ImportConfirm"), Confirm,
-            "M5 12 L10 17 L19 7", primary: true);
+            Glyph.Check, primary: true);
         cancel = Ui.DialogButton(Localization.Get(fetched is null ? "Cancel" : "PluginStop"), Cancel);
         cancel.IsCancel = true;
         skip = Ui.DialogButton(Localization.Get("PluginSkip"), () => FinishPlugin(null));
@@ -154,7 +154,7 @@ internal sealed class ImportDialog : Window
 
         Grid layout = Down("Auto,Auto,*,Auto",
             Ui.Horizontal(10,
-                Ui.IconTile("M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12", 36),
+                Ui.IconTile(Glyph.Grades, 36),
                 Ui.Text(Title, 23, FontWeight.SemiBold)),
             Ui.Card(formChild, new Thickness(11)), Ui.Card(review, new Thickness(10)), progressSection);
         layout.Margin = new Thickness(16);

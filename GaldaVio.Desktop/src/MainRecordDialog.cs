@@ -43,12 +43,12 @@ internal sealed class MainRecordDialog : Window
         preview = Ui.DialogButton(
             Localization.Get("ImportPreview"),
             () => Run(Preview),
-            "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12",
+            Glyph.Grades,
             false);
         confirm = Ui.DialogButton(
             Localization.Get("ConfirmMainRecord"),
             () => Run(Confirm),
-            "M5 12 L10 17 L19 7",
+            Glyph.Check,
             true,
             false);
         // Any change of selection drops the previous preview, so Confirm can never apply a preview

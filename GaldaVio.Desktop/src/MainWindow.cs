@@ -396,7 +396,7 @@ sealed class MainWindow : Window
         // The grade menu items depend on the mode, so an open menu is closed.
         grades!.CloseMenu();
         mode!.Content = Ui.Horizontal(7,
-            Ui.Icon(next ? "M5 10 H19 V21 H5 Z M8 10 V7 A4 4 0 0 1 16 7 V10 M12 14 V17" : "M2 12 Q12 -1 22 12 Q12 25 2 12 Z M15 12 A3 3 0 1 1 9 12 A3 3 0 1 1 15 12", 17, "AppAccentInk"),
+            Ui.Icon(next ? Glyph.Lock : Glyph.Eye, 17, "AppAccentInk"),
             Ui.Text(Localization.Get(next ? "ParentMode" : "ViewMode"), 13));
         enter!.IsVisible = !next;
         leave!.IsVisible = next;
@@ -601,7 +601,7 @@ sealed class MainWindow : Window
             var confirmed = await new ConfirmDialog(
                 ParentAccess, Localization.Get("DeleteTitle"),
                 Localization.Format("DeleteQuestion", grade.Subject, Ui.Date(grade.Date)),
-                "Delete", "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17")
+                "Delete", Glyph.Delete)
                 .ShowDialog<bool>(this);
             if (confirmed)
                 RunChange(() => store.TryDeleteManualGrade(grade.Id, DateTimeOffset.Now),
@@ -637,7 +637,7 @@ sealed class MainWindow : Window
             var confirmed = await new ConfirmDialog(
                 ParentAccess, Localization.Get("AccrualConfirmTitle"),
                 Localization.Format("AccrualConfirmQuestion", summary),
-                "AccrueNow", "M21 12 A9 9 0 1 1 3 12 A9 9 0 1 1 21 12 M12 7 V12 L15 14").ShowDialog<bool>(this);
+                "AccrueNow", Glyph.Clock).ShowDialog<bool>(this);
             if (confirmed)
                 RunChange(() => store.TryConfirmEarlyAccrual(preview, DateTimeOffset.Now),
                     "AccrualStale", "accrue_selection");
@@ -919,23 +919,23 @@ sealed class MainWindow : Window
         titleBlock.Children.Add(refreshError);
 
         var totals = new Grid { ColumnDefinitions = new("1.4*,*,*,*"), ColumnSpacing = 10 };
-        balance = AddTotal(totals, 0, "Balance", "M3 8 C3 5 15 5 15 8 C15 11 3 11 3 8 M3 8 V17 C3 20 15 20 15 17 V8 M3 12 C3 15 15 15 15 12 M15 15 C18 15 21 14 21 12 V5 C21 2 9 2 9 5 V6 M15 8 C18 8 21 7 21 5 M15 11 C18 11 21 10 21 9");
-        earned = AddTotal(totals, 1, "Earned", "M3 18 L9 12 L13 15 L21 6 M15 6 H21 V12");
-        spent = AddTotal(totals, 2, "Spent", "M5 8 H19 L21 20 H3 Z M9 8 V6 A3 3 0 0 1 15 6 V8");
-        pending = AddTotal(totals, 3, "Pending", "M21 12 A9 9 0 1 1 3 12 A9 9 0 1 1 21 12 M12 7 V12 L15 14");
+        balance = AddTotal(totals, 0, "Balance", Glyph.Coins);
+        earned = AddTotal(totals, 1, "Earned", Glyph.Trend);
+        spent = AddTotal(totals, 2, "Spent", Glyph.Bag);
+        pending = AddTotal(totals, 3, "Pending", Glyph.Clock);
 
         mode = new ContentControl { VerticalContentAlignment = VerticalAlignment.Center };
         enter = Ui.Button(Localization.Get("SignIn"), () => Show(() =>
             new PinDialog(ParentAccess, PinDialog.Mode.Enter, SetDatabaseBusy)),
-            "M13 3 H20 A1 1 0 0 1 21 4 V20 A1 1 0 0 1 20 21 H13 M3 12 H16 M11 7 L16 12 L11 17",
+            Glyph.SignIn,
             accent: true);
         leave = Ui.Button(Localization.Get("SignOut"), () => { ParentAccess.Lock(); UpdateMode(); },
-            "M11 3 H4 A1 1 0 0 0 3 4 V20 A1 1 0 0 0 4 21 H11 M8 12 H21 M16 7 L21 12 L16 17");
+            Glyph.SignOut);
         subjects = Ui.Button(Localization.Get("Subjects"), () => ShowParent(() =>
             new SubjectsDialog(store, () => Refresh(accrueDue: false))),
-            "M12 5 Q8 2 3 4 V19 Q8 17 12 20 Q16 17 21 19 V4 Q16 2 12 5 V20");
+            Glyph.Book);
         plugins = Ui.Button(Localization.Get("Plugins"), ShowPlugins,
-            "M7 3 V8 M17 3 V8 M5 8 H19 V11 A7 7 0 0 1 5 11 Z M12 18 V22");
+            Glyph.Plug);
         var session = Ui.Card(mode, new Thickness(10, 5), true);
         session.HorizontalAlignment = HorizontalAlignment.Left;
         var exportCsv = Ui.Button(
@@ -946,7 +946,7 @@ sealed class MainWindow : Window
         ToolTip.SetTip(help, Localization.Get("Help") + " (F1)");
         var header = Toolbar(exportCsv, subjects, plugins,
             Ui.Button(Localization.Get("Settings"), ShowSettings,
-                "M10 3 H14 L15 6 L18 7 L21 7 L22 10 L20 12 L20 14 L22 16 L20 19 L17 18 L15 19 L14 22 H10 L9 19 L7 18 L4 19 L2 16 L4 14 V12 L2 10 L4 7 H7 L9 6 Z M15 12 A3 3 0 1 1 9 12 A3 3 0 1 1 15 12"),
+                Glyph.Settings),
             help,
             Ui.Button(Localization.Get("About"), () =>
                 Show(() => new AboutDialog(Localization.Language))));
@@ -963,12 +963,12 @@ sealed class MainWindow : Window
         Place(toolbar, header, 0, 1);
         Place(toolbar, modeCard, 0, 2);
 
-        tabs = new TabStrip { ItemsSource = new[] { Tab("Grades", "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12"),
-            Tab("Operations", "M3 8 H21 M16 3 L21 8 L16 13 M21 16 H3 M8 11 L3 16 L8 21") }, SelectedIndex = tab };
+        tabs = new TabStrip { ItemsSource = new[] { Tab("Grades", Glyph.Grades),
+            Tab("Operations", Glyph.Operations) }, SelectedIndex = tab };
         add = Ui.Button(Localization.Get("AddGrade"), () => ShowParent(() => new GradeDialog(store)),
-            "M12 4 V20 M4 12 H20");
+            Glyph.Plus);
         spend = Ui.Button(Localization.Get("Spend"), () => ShowParent(() => new SpendDialog(store)),
-            "M5 8 H19 L21 20 H3 Z M9 8 V6 A3 3 0 0 1 15 6 V8");
+            Glyph.Bag);
         import = Ui.Button(
             Localization.Get("ImportCsv"), ShowImport,
             "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 " +
@@ -1030,7 +1030,7 @@ sealed class MainWindow : Window
             Children =
             {
                 Ui.Horizontal(6,
-                    Ui.Icon("M4 5 H20 V21 H4 Z M4 10 H20 M8 3 V7 M16 3 V7", 17, "AppAccentInk"),
+                    Ui.Icon(Glyph.Calendar, 17, "AppAccentInk"),
                     Ui.Text(Localization.Get("FilterByDate"), 13, FontWeight.SemiBold)),
                 Ui.Text(Localization.Get("From"), 13), filterStart.View,
                 Ui.Text(Localization.Get("To"), 13), filterEnd.View,
@@ -1123,13 +1123,13 @@ sealed class MainWindow : Window
         // The selection is read at click time, not when the button is built.
         edit = Ui.Button(Localization.Get("Edit"),
             () => { if (grades!.Selected is { } grade) ShowParent(() => new GradeDialog(store, grade)); },
-            "M4 15 L16 3 L21 8 L9 20 L3 21 Z M13 6 L18 11");
+            Glyph.Edit);
         delete = Ui.Button(Localization.Get("Delete"), DeleteSelected,
-            "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17");
+            Glyph.Delete);
         early = Ui.Button(Localization.Get("AccrueNow"), AccrueSelected,
-            "M21 12 A9 9 0 1 1 3 12 A9 9 0 1 1 21 12 M12 7 V12 L15 14", accent: true);
+            Glyph.Clock, accent: true);
         confirm = Ui.Button(Localization.Get("ConfirmAdjustment"), ConfirmSelected,
-            "M5 12 L10 17 L19 7", accent: true);
+            Glyph.Check, accent: true);
         changeMain = Ui.Button(
             Localization.Get("ChangeMainRecord"),
             () =>
@@ -1144,7 +1144,7 @@ sealed class MainWindow : Window
         metadata.Children.Add(gradePosted);
         var gradeMetadata = metadata;
         gradeDetails = Details("GradeDetails",
-            "M12 5 Q8 2 3 4 V19 Q8 17 12 20 Q16 17 21 19 V4 Q16 2 12 5 V20", gradeTitle, gradeActions,
+            Glyph.Book, gradeTitle, gradeActions,
             gradeMetadata, gradeRelated, gradeComment, gradeBlocked, pendingDetail, actionError!);
 
         operationTitle = DetailTitle();
@@ -1169,9 +1169,9 @@ sealed class MainWindow : Window
                         IsReversed: false
                     } operation)
                     ShowParent(() => new ReverseDialog(store, operation));
-            }, "M3 4 V10 H9 M3 10 L7 6 A8 8 0 1 1 7 19", accent: true));
+            }, Glyph.Undo, accent: true));
         operationDetails = Details("OperationDetails",
-            "M3 8 H21 M16 3 L21 8 L16 13 M21 16 H3 M8 11 L3 16 L8 21",
+            Glyph.Operations,
             operationTitle, operationActions, Ui.Horizontal(10, operationDate, operationAmount),
             operationGrade, operationComment, operationReason, originalSpendLine, originalSpendComment);
     }
@@ -1223,13 +1223,13 @@ sealed class MainWindow : Window
 
     static IReadOnlyList<TableColumn<GradeSummary>> GradeColumnsFor(CultureInfo culture) =>
     [
-        new(Localization.Get("Date"), "M4 5 H20 V21 H4 Z M4 10 H20 M8 3 V7 M16 3 V7",
+        new(Localization.Get("Date"), Glyph.Calendar,
             GradeTableData.Comparer(GradeSortColumn.Date, culture)),
-        new(Localization.Get("Subject"), "M12 5 Q8 2 3 4 V19 Q8 17 12 20 Q16 17 21 19 V4 Q16 2 12 5 V20",
+        new(Localization.Get("Subject"), Glyph.Book,
             GradeTableData.Comparer(GradeSortColumn.Subject, culture)),
-        new(Localization.Get("Grade"), "M12 3 L15 9 L21 10 L17 15 L18 21 L12 18 L6 21 L7 15 L3 10 L9 9 Z",
+        new(Localization.Get("Grade"), Glyph.Star,
             GradeTableData.Comparer(GradeSortColumn.Value, culture)),
-        new(Localization.Get("State"), "M2 9 L12 3 L22 9 L12 15 Z M2 13 L12 19 L22 13",
+        new(Localization.Get("State"), Glyph.Layers,
             GradeTableData.Comparer(GradeSortColumn.State, culture))
     ];
 
@@ -1238,13 +1238,13 @@ sealed class MainWindow : Window
     /// </summary>
     static IReadOnlyList<TableColumn<OperationSummary>> OperationColumnsFor(CultureInfo culture) =>
     [
-        new(Localization.Get("DateTime"), "M4 5 H20 V21 H4 Z M4 10 H20 M8 3 V7 M16 3 V7",
+        new(Localization.Get("DateTime"), Glyph.Calendar,
             OperationTableData.Comparer(OperationSortColumn.DateTime, culture, null)),
-        new(Localization.Get("Operation"), "M3 8 H21 M16 3 L21 8 L16 13 M21 16 H3 M8 11 L3 16 L8 21",
+        new(Localization.Get("Operation"), Glyph.Operations,
             OperationTableData.Comparer(OperationSortColumn.Operation, culture, null)),
-        new(Localization.Get("Amount"), "M3 8 C3 5 15 5 15 8 C15 11 3 11 3 8 M3 8 V17 C3 20 15 20 15 17 V8 M3 12 C3 15 15 15 15 12 M15 15 C18 15 21 14 21 12 V5 C21 2 9 2 9 5 V6 M15 8 C18 8 21 7 21 5 M15 11 C18 11 21 10 21 9",
+        new(Localization.Get("Amount"), Glyph.Coins,
             OperationTableData.Comparer(OperationSortColumn.Amount, culture, null)),
-        new(Localization.Get("Notes"), "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12",
+        new(Localization.Get("Notes"), Glyph.Grades,
             OperationTableData.Comparer(OperationSortColumn.Notes, culture, OperationNotes))
     ];
 
@@ -1299,12 +1299,12 @@ sealed class MainWindow : Window
     {
         // Disputed overrides the state in the chip, and the tooltip then shows both.
         var (key, glyph, foreground, background) = disputed
-            ? ("DisputedState", "M2 9 L12 3 L22 9 L12 15 Z M2 13 L12 19 L22 13", "AppWaiting", "AppWaitingSoft")
+            ? ("DisputedState", Glyph.Layers, "AppWaiting", "AppWaitingSoft")
             : state switch
             {
-                GradeState.Accrued => ("AccruedState", "M5 12 L10 17 L19 7", "AppPositive", "AppPositiveSoft"),
-                GradeState.Deleted => ("DeletedState", "M6 6 L18 18 M18 6 L6 18", "AppNegative", "AppNegativeSoft"),
-            _ => ("PendingState", "M21 12 A9 9 0 1 1 3 12 A9 9 0 1 1 21 12 M12 7 V12 L15 14", "AppWaiting", "AppWaitingSoft")
+                GradeState.Accrued => ("AccruedState", Glyph.Check, "AppPositive", "AppPositiveSoft"),
+                GradeState.Deleted => ("DeletedState", Glyph.Cross, "AppNegative", "AppNegativeSoft"),
+            _ => ("PendingState", Glyph.Clock, "AppWaiting", "AppWaitingSoft")
             };
         var chip = new Border
         {

@@ -63,8 +63,8 @@ internal sealed class MatchDialog : Window
         // never committed against a choice the preview did not use.
         main.SelectionChanged += (_, _) => ClearPreview();
         distinct = Ui.DialogButton(Localization.Get("MatchDistinct"), ResolveDistinct, null, false, false);
-        preview = Ui.DialogButton(Localization.Get("ImportPreview"), Preview, "M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12", false, false);
-        confirm = Ui.DialogButton(Localization.Get("ConfirmMatchMerge"), Confirm, "M5 12 L10 17 L19 7", true, false);
+        preview = Ui.DialogButton(Localization.Get("ImportPreview"), Preview, Glyph.Grades, false, false);
+        confirm = Ui.DialogButton(Localization.Get("ConfirmMatchMerge"), Confirm, Glyph.Check, true, false);
         workspace.Children.AddRange([
             GradeRecordView.Heading("ChooseMatch"),
             pairs,

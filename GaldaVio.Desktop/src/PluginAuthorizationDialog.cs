@@ -40,7 +40,7 @@ sealed class PluginAuthorizationDialog : Window
         start=Ui.DialogButton(Localization.Get("PluginAuthStart"),Start,primary:true);
         cancel=Ui.DialogButton(Localization.Get("Cancel"),Cancel);cancel.IsCancel=true;
         var footer=Ui.DialogFooter(cancel,start);
-        var header=Ui.Horizontal(10,Ui.IconTile("M13 3 H20 A1 1 0 0 1 21 4 V20 A1 1 0 0 1 20 21 H13 M3 12 H16 M11 7 L16 12 L11 17",36),Ui.Text(Title,23,FontWeight.SemiBold));
+        var header=Ui.Horizontal(10,Ui.IconTile(Glyph.SignIn,36),Ui.Text(Title,23,FontWeight.SemiBold));
         var hint=Wrapped(Localization.Get("PluginAuthHint"));
         var choose=new StackPanel{Spacing=5};
         choose.Children.Add(save);

@@ -35,7 +35,7 @@ internal sealed class PluginCycleDialog : Window
         cancel = Ui.DialogButton(Localization.Get("PluginStop"), () => { if (finished) { Close(); } else { Stop(); } });
         cancel.IsCancel = true;
         var header = Ui.Horizontal(10,
-            Ui.IconTile("M6 3 H18 A2 2 0 0 1 20 5 V19 A2 2 0 0 1 18 21 H6 A2 2 0 0 1 4 19 V5 A2 2 0 0 1 6 3 M8 8 H16 M8 12 H16 M8 16 H12", 36),
+            Ui.IconTile(Glyph.Grades, 36),
             Ui.Text(Title, 23, Avalonia.Media.FontWeight.SemiBold));
         var log = Ui.Card(new ScrollViewer { Content = results }, new Avalonia.Thickness(11));
         Content = new Grid

@@ -43,7 +43,7 @@ internal sealed class PluginsDialog : Window
         listing.ItemTemplate = new FuncDataTemplate<Choice?>((choice, _) => choice is null ? null : Wrapped(choice.ToString(), 13));
         ScrollViewer.SetHorizontalScrollBarVisibility(listing, ScrollBarVisibility.Disabled);
         var heading = Ui.Horizontal(10,
-            Ui.IconTile("M7 3 V8 M17 3 V8 M5 8 H19 V11 A7 7 0 0 1 5 11 Z M12 18 V22"),
+            Ui.IconTile(Glyph.Plug),
             Ui.Text(Title, 23, FontWeight.SemiBold));
         var detailsScroll = new ScrollViewer { Content = details, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         var body = new Grid
@@ -219,7 +219,7 @@ internal sealed class PluginsDialog : Window
                             result.Saved ? "PluginAuthSaved" : "PluginAuthSessionOnly"));
                     });
                 },
-                "M13 3 H20 A1 1 0 0 1 21 4 V20 A1 1 0 0 1 20 21 H13 M3 12 H16 M11 7 L16 12 L11 17");
+                Glyph.SignIn);
             details.Children.Add(authorize);
         }
         if (source.RequiresAuthorization)
@@ -230,14 +230,14 @@ internal sealed class PluginsDialog : Window
                         Localization.Get("PluginRemoveAuthorization"),
                         Localization.Format("PluginRemoveAuthorizationQuestion", source.Name),
                         "PluginRemoveAuthorization",
-                        "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17").ShowDialog<bool>(this)
+                        Glyph.Delete).ShowDialog<bool>(this)
                         || !CheckSession()) return;
                     if (!await Task.Run(() => store.TryRemovePluginAuthorization(source.Id, DateTimeOffset.Now))) { Ui.SetLine(feedback, Localization.Get("PluginSourceChanged")); return; }
                     await Load(source.Id);
                     // The notice appears only if the reload happened under a still-unlocked
                     // session.
                     if (CheckSession()) Ui.SetLine(savedNotice, Localization.Get("PluginAuthorizationRemoved"));
-                }), "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17", false, true));
+                }), Glyph.Delete, false, true));
         var toggle = Ui.DialogButton(Localization.Get(source.Enabled ? "PluginDisable" : "PluginEnable"),
             async () => await Run(async () =>
             {
@@ -258,7 +258,7 @@ internal sealed class PluginsDialog : Window
                     Localization.Get("PluginDeleteSource"),
                     Localization.Format("PluginDeleteQuestion", source.Name),
                     "PluginDeleteSource",
-                    "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17").ShowDialog<bool>(this)
+                    Glyph.Delete).ShowDialog<bool>(this)
                     || !CheckSession()) return;
                 // The importer id is taken before deletion so the freed plugin can be selected in
                 // the reloaded list.
@@ -270,7 +270,7 @@ internal sealed class PluginsDialog : Window
                 }
                 await Load(selectPlugin: selectPlugin);
             });
-        }, "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17", false, true);
+        }, Glyph.Delete, false, true);
         // Sources with history cannot be deleted, and the tooltip explains why.
         delete.IsEnabled = !source.HasHistory;
         // History is the real constraint; keep the simple button state while explaining it.
@@ -296,7 +296,7 @@ internal sealed class PluginsDialog : Window
                         Localization.Get("PluginReplace"),
                         Localization.Format("PluginReplaceQuestion", source.Name, target.Plugin.Name),
                         "PluginConnect",
-                        "M5 12 L10 17 L19 7").ShowDialog<bool>(this)
+                        Glyph.Check).ShowDialog<bool>(this)
                         || !CheckSession()) return;
                     // Passing the source id reconnects this existing source rather than creating a
                     // new one. A null id means the source changed.

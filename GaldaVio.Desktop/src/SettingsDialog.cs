@@ -63,7 +63,7 @@ internal sealed class SettingsDialog : Window
         };
         AutomationProperties.SetName(dateFormat, Localization.Get("DateFormat"));
         var appearancePanel = new StackPanel { Spacing = 8 };
-        appearancePanel.Children.Add(Heading("Appearance", "M10 3 H14 L15 6 L18 7 L21 7 L22 10 L20 12 L20 14 L22 16 L20 19 L17 18 L15 19 L14 22 H10 L9 19 L7 18 L4 19 L2 16 L4 14 V12 L2 10 L4 7 H7 L9 6 Z M15 12 A3 3 0 1 1 9 12 A3 3 0 1 1 15 12"));
+        appearancePanel.Children.Add(Heading("Appearance", Glyph.Settings));
         appearancePanel.Children.Add(Field("Theme", theme));
         appearancePanel.Children.Add(Field("Accent", accent));
         appearancePanel.Children.Add(Field("Language", language));
@@ -74,7 +74,7 @@ internal sealed class SettingsDialog : Window
         locked.TextWrapping = TextWrapping.Wrap;
         var changes = ParentSettings(setDatabaseBusy);
         var parentPanel = new StackPanel { Spacing = 9 };
-        parentPanel.Children.Add(Heading("ProtectedSettings", "M5 10 H19 V21 H5 Z M8 10 V7 A4 4 0 0 1 16 7 V10 M12 14 V17"));
+        parentPanel.Children.Add(Heading("ProtectedSettings", Glyph.Lock));
         parentPanel.Children.Add(locked);
         parentPanel.Children.Add(changes);
         // Visibility follows the live unlock state, so the protected controls hide once the parent
@@ -162,7 +162,7 @@ internal sealed class SettingsDialog : Window
                 TechnicalLog.Current?.Error("OPERATION_FAILED", x, "operation=open_pin_dialog");
                 Ui.SetLine(pinError, Localization.Get("OpenFormError"));
             }
-        }, false, "M5 10 H19 V21 H5 Z M8 10 V7 A4 4 0 0 1 16 7 V10 M12 14 V17");
+        }, false, Glyph.Lock);
 
         var stack = new StackPanel { Spacing = 9 };
         stack.Children.Add(childName);

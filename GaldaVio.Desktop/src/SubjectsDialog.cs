@@ -17,7 +17,7 @@ namespace GaldaVio.Desktop;
 /// </summary>
 internal sealed class SubjectsDialog : Window
 {
-    private const string DeleteIconPath = "M3 6 H21 M9 6 V3 H15 V6 M6 6 L7 21 H17 L18 6 M10 10 V17 M14 10 V17";
+    private const string DeleteIconPath = Glyph.Delete;
 
     private readonly GaldaVioStore store;
     private readonly Grid workspace = new() { ColumnDefinitions = new("*,1.4*"), ColumnSpacing = 16 };
@@ -59,10 +59,10 @@ internal sealed class SubjectsDialog : Window
         NameControl(name, "SubjectName");
         newName.PlaceholderText = Localization.Get("NewSubjectName");
         target.PlaceholderText = Localization.Get("SubjectAliasTarget");
-        create = Ui.DialogButton(Localization.Get("CreateSubject"), Create, "M12 4 V20 M4 12 H20", true, false);
-        rename = Ui.DialogButton(Localization.Get("RenameSubject"), Rename, "M4 15 L16 3 L21 8 L9 20 L3 21 Z M13 6 L18 11", false, false);
+        create = Ui.DialogButton(Localization.Get("CreateSubject"), Create, Glyph.Plus, true, false);
+        rename = Ui.DialogButton(Localization.Get("RenameSubject"), Rename, Glyph.Edit, false, false);
         delete = Ui.DialogButton(Localization.Get("Delete"), Delete, DeleteIconPath, false, destructive: true);
-        move = Ui.DialogButton(Localization.Get("MoveSubjectAlias"), Move, "M3 8 H21 M16 3 L21 8 L16 13 M21 16 H3 M8 11 L3 16 L8 21", true, false);
+        move = Ui.DialogButton(Localization.Get("MoveSubjectAlias"), Move, Glyph.Operations, true, false);
         var left = Panel("Subjects", subjects, Column(newName, create));
         var right = Panel("SubjectAliases", aliases, Column(
             aliasHint, target, move,
